@@ -1,0 +1,364 @@
+using System;
+using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using UnityEngine;
+
+using FMCoreTools;
+using FMCoreTools.FMSys;
+
+namespace EvnoTro.FMDesktop
+{
+    /// <summary>
+    /// Static P/Invoke bindings for the macOS capture reader in the native media library, plus a
+    /// nested reader that drives one capture session.
+    /// </summary>
+    public class FMDesktopCorePlatformApple
+    {
+        const string libName = "libfmmedia";
+
+        [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+        public static extern int fmdesktopmac_reader_getDisplayCount();
+
+        public static int GetMonitorCount()
+        {
+            int c = fmdesktopmac_reader_getDisplayCount();
+            // The result is always in 1..8, so callers see at least one monitor even when the
+            // native count is zero or negative.
+            return Mathf.Clamp(c, 1, 8);
+        }
+
+
+        // FMDESKTOP MAC OS
+        [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+        internal static extern int fmdesktopmac_reader_setLogBuffer(IntPtr reader, IntPtr logPtr, int logSize);
+
+        /// <summary>
+        /// Flags are passed as 0 or 1 ints; the returned handle is IntPtr.Zero-checked only after
+        /// open is attempted.
+        /// </summary>
+        [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+        internal static extern IntPtr fmdesktopmac_reader_create(int displayIndex, int showCursor, int supportHiDPI, int supportNativeTexture);
+
+        [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+        internal static extern int fmdesktopmac_reader_open(IntPtr reader);
+
+        [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+        internal static extern void fmdesktopmac_reader_close(IntPtr reader);
+
+        /// <summary>
+        /// Returns the number of bytes written; the caller casts it through ulong to int.
+        /// </summary>
+        [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+        internal static extern UIntPtr fmdesktopmac_reader_getFrame(IntPtr reader, IntPtr frameBuffer, int frameBufferSize);
+
+        /// <summary>
+        /// Only meaningful when the reader was created with native texture support; zero means no
+        /// texture this frame.
+        /// </summary>
+        [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+        internal static extern IntPtr fmdesktopmac_reader_getFrameNativeTexturePtr(IntPtr reader);
+
+        [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+        internal static extern int fmdesktopmac_reader_getFrameOriginX(IntPtr reader);
+
+        [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+        internal static extern int fmdesktopmac_reader_getFrameOriginY(IntPtr reader);
+
+        [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+        internal static extern int fmdesktopmac_reader_getFrameWidth(IntPtr reader);
+
+        [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+        internal static extern int fmdesktopmac_reader_getFrameHeight(IntPtr reader);
+
+        [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+        internal static extern int fmdesktopmac_reader_getFrameColorFormat(IntPtr reader);
+
+        [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+        internal static extern int fmdesktopmac_reader_getFrameStride(IntPtr reader);
+
+        [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+        internal static extern UIntPtr fmdesktopmac_reader_getCursor(IntPtr reader, IntPtr cursorBuffer, int cursorBufferSize);
+
+        [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+        internal static extern int fmdesktopmac_reader_getCursorWidth(IntPtr reader);
+
+        [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+        internal static extern int fmdesktopmac_reader_getCursorHeight(IntPtr reader);
+
+        [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+        internal static extern int fmdesktopmac_reader_getCursorPositionX(IntPtr reader);
+
+        [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+        internal static extern int fmdesktopmac_reader_getCursorPositionY(IntPtr reader);
+
+        [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+        internal static extern int fmdesktopmac_reader_getMonitorDPIX(IntPtr reader);
+
+        [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+        internal static extern int fmdesktopmac_reader_getMonitorDPIY(IntPtr reader);
+
+        [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+        internal static extern float fmdesktopmac_reader_getFrameScaleFactor(IntPtr reader);
+
+        //  FMDESKTOP READER
+        public class FMDesktopReader : FMDesktopCore.FMDesktopReader
+        {
+            private System.Threading.CancellationTokenSource cancellationTokenSource_global = null;
+
+            private bool stoppedOrCancelled()
+            {
+                // Throws if Open has never run, since the token source is only created there.
+                return cancellationTokenSource_global.IsCancellationRequested;
+            }
+
+            private void InitAsyncTokenSource()
+            {
+                cancellationTokenSource_global = new System.Threading.CancellationTokenSource();
+            }
+
+            private void StopAllAsync()
+            {
+                if (cancellationTokenSource_global != null)
+                {
+                    if (!cancellationTokenSource_global.IsCancellationRequested)
+                    {
+                        cancellationTokenSource_global.Cancel();
+                    }
+                }
+            }
+
+
+            IntPtr reader = IntPtr.Zero;
+
+            public override void Dispose()
+            {
+                // Guards against a second Dispose closing the native handle twice.
+                if (disposed) return;
+                disposed = true;
+
+                try
+                {
+
+                    // Cancel first so no further async work is started while the handle is closed
+                    // below.
+                    StopAllAsync();
+
+                    if (reader != IntPtr.Zero)
+                    {
+                        fmdesktopmac_reader_close(reader);
+                        // Cleared so any later capture call sees a zero handle rather than a
+                        // closed one.
+                        reader = IntPtr.Zero;
+                    }
+
+
+                    this.AppendQueueOutputFrame.Clear();
+                    GlobalPointerDispose();
+                }
+                finally
+                {
+                    // Runs even if cleanup throws.
+                    GC.SuppressFinalize(this);
+                }
+
+            }
+
+            /// <summary>
+            /// Intentionally empty; all release work happens in Dispose.
+            /// </summary>
+            public override void Release()
+            {
+
+            }
+
+            public override void Close()
+            {
+                this.Dispose();
+            }
+
+            public override bool Open(int inputDisplayIndex, bool inputShowCursor, bool inputSupportHiDPI, bool inputSupportNativeTexture, Action<FMMedia.FMFrameData> inputCallback)
+            {
+                CallbackAction = inputCallback;
+
+                this.DisplayIndex = inputDisplayIndex;
+                this.ShowCursor = inputShowCursor;
+                this.SupportHiDPI = inputSupportHiDPI;
+                this.SupportNativeTexture = inputSupportNativeTexture;
+
+                InitAsyncTokenSource();
+
+                bool ret = false;
+
+                int total_device = fmdesktopmac_reader_getDisplayCount();
+
+                // Out-of-range indices fall back to display 0; negative indices are passed through
+                // unchanged.
+                if (DisplayIndex >= total_device)
+                {
+                    Debug.Log(DisplayIndex.ToString() + "fallback to default: " + 0.ToString() + " | " + total_device);
+                    DisplayIndex = 0;
+                }
+
+                reader = fmdesktopmac_reader_create(DisplayIndex, ShowCursor ? 1 : 0, SupportHiDPI ? 1 : 0, SupportNativeTexture ? 1 : 0);
+
+
+
+                // The log buffer is allocated once and reused on later Open calls.
+                if (logPtr == IntPtr.Zero) logPtr = FMMarshal.AllocHGlobal(logSize);
+
+                // Must be set before open so the native side can write open diagnostics into it.
+                fmdesktopmac_reader_setLogBuffer(reader, logPtr, logSize);
+
+
+                int o = fmdesktopmac_reader_open(reader);
+
+                Debug.Log("LOG: " + o + " | " + GetLogString());
+
+
+                // Success needs both a non-null handle and a zero return from open.
+                if (reader != IntPtr.Zero && o == 0)
+                {
+                    ret = true;
+                }
+
+                if (ret)
+                {
+                    Origin.x = fmdesktopmac_reader_getFrameOriginX(reader);
+                    Origin.y = fmdesktopmac_reader_getFrameOriginY(reader);
+                    Width = fmdesktopmac_reader_getFrameWidth(reader);
+                    Height = fmdesktopmac_reader_getFrameHeight(reader);
+
+                    DPI.x = fmdesktopmac_reader_getMonitorDPIX(reader);
+                    DPI.y = fmdesktopmac_reader_getMonitorDPIY(reader);
+
+                    // Read once here; it is not refreshed per frame.
+                    FrameScaleFactor = fmdesktopmac_reader_getFrameScaleFactor(reader);
+
+                }
+
+
+                Debug.Log("FMDESKTOP(MAC): " + o);
+
+
+                // Ready gates CaptureFrame, so a failed Open leaves capture disabled.
+                Ready = ret;
+
+                return ret;
+            }
+
+            public override void Capture(bool asyncMode)
+            {
+
+                CaptureFrame(asyncMode); 
+            }
+
+            // FRAME
+
+            public void CaptureFrame(bool asyncMode)
+            {
+                // Encoding acts as a busy flag: a call made while a capture is still running is
+                // dropped, not queued.
+                if (!Ready) return;
+
+                if (Encoding == false)
+                {
+                    Encoding = true;
+
+                    // In async mode the capture runs on the thread pool, so the callback fires off
+                    // the main thread.
+                    if (asyncMode) System.Threading.Tasks.Task.Run(() => { CaptureFrameTask(); });
+                    else CaptureFrameTask();
+                }
+            }
+
+            public void CaptureFrameTask()
+            {
+
+                FMMedia.FMFrameData framedata = new FMMedia.FMFrameData();
+
+                try
+                {
+
+                    if (SupportNativeTexture)
+                    {
+                        IntPtr frameNativeTexturePtr = fmdesktopmac_reader_getFrameNativeTexturePtr(reader);
+
+                        if (frameNativeTexturePtr != IntPtr.Zero)
+                        {
+                            framedata.FramePtr = frameNativeTexturePtr;
+                            // A length of -1 marks the pointer as a native texture rather than a
+                            // pixel buffer.
+                            framedata.FramePtrLength = -1;
+                        }
+                    }
+                    else
+                    {
+                        {
+                            // Four bytes per pixel, e.g. 1920 x 1080 x 4 = 8,294,400 bytes, using
+                            // the size from Open or the previous frame.
+                            int expected_len = Width * Height * 4;
+
+                            GlobalPointerAllocation(expected_len);
+
+                        }
+
+                        // The buffer size passed is recomputed from Width and Height, which match
+                        // the allocation made just above.
+                        int framePtrLength = (int)(ulong)fmdesktopmac_reader_getFrame(reader, global_framePtr, Width * Height * 4);
+
+                        // length check
+                        if (framePtrLength > 16)
+                        {
+
+                            // Frames of 16 bytes or less are treated as no data and leave
+                            // FramePtrLength at 0.
+                            framedata.FramePtr = global_framePtr;
+                            framedata.FramePtrLength = framePtrLength;
+                        }
+
+
+                    }
+
+
+                    // has successfully frame data
+                    if (framedata.FramePtrLength != 0)
+                    {
+                        // recheck
+                        Width = fmdesktopmac_reader_getFrameWidth(reader);
+                        // Size is re-read after each frame so the next allocation follows display
+                        // size changes.
+                        Height = fmdesktopmac_reader_getFrameHeight(reader);
+
+                        framedata.Width = Width;
+                        framedata.Height = Height;
+                        framedata.Stride = fmdesktopmac_reader_getFrameStride(reader);
+
+                        int colorFormat = fmdesktopmac_reader_getFrameColorFormat(reader);
+
+                        // Marks the buffer as owned by the reader; it is reused for the next
+                        // frame.
+                        framedata.ProtectFramePtr = true;
+
+
+                    }
+
+                    // cursor
+
+                    CursorPosition.x = fmdesktopmac_reader_getCursorPositionX(reader);
+                    // Cursor position is updated even when no frame was obtained.
+                    CursorPosition.y = fmdesktopmac_reader_getCursorPositionY(reader);
+
+                }
+                catch { }
+
+                // Cleared before the callback so the callback itself may start the next capture;
+                // exceptions above are swallowed and an empty frame is delivered.
+                this.Encoding = false;
+                Callback(framedata);
+            }
+
+
+        }
+    }
+}

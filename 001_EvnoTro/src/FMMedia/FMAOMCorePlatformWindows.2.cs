@@ -1,0 +1,483 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using UnityEngine;
+using System.Collections.Concurrent;
+using FMCoreTools;
+using System.Runtime.InteropServices;
+
+namespace EvnoTro.FMMedia
+{
+    public class FMAOMCorePlatformWindows
+	{
+		private const string libName = "libfmmedia";	
+
+		[DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+		  public static extern int fmaommf_encoder_setLogBuffer
+		   (System.IntPtr encoder,System.IntPtr logPtr,int logSize);
+		[DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+		  public static extern int fmaommf_decoder_setLogBuffer
+		   (System.IntPtr decoder,System.IntPtr logPtr,int logSize);
+		
+		[DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+		  public static extern System.IntPtr fmaommf_encoder_create (
+			  int width,
+			  int height,
+			  int fps,
+			  int bitrate,
+			  int keyframeInterval,
+			  int aomVersion,
+			  int useHardwareAcceleration
+		  );
+		[DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+		  public static extern int fmaommf_encoder_open (System.IntPtr encoder);
+		[DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+		  public static extern void fmaommf_encoder_close (System.IntPtr encoder);
+		[DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+		  public static extern UIntPtr fmaommf_encoder_encode (
+			  System.IntPtr encoder,
+			  System.IntPtr yuvData,
+			  int width,
+			  int height,
+			  float timestamp,
+			  System.IntPtr encodedFrame
+		  );
+		
+		[DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+		  public static extern System.IntPtr fmaommf_decoder_create (
+			  int width,
+			  int height,
+			  int vpxVersion
+		  );
+		[DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+		  public static extern int fmaommf_decoder_open (System.IntPtr encoder,System.IntPtr logBuffer);
+		[DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+		  public static extern void fmaommf_decoder_close (System.IntPtr encoder);
+		
+		[DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+		  public static extern UIntPtr fmaommf_decoder_decode (
+			  System.IntPtr decoder,
+			  System.IntPtr encodedData,
+			  int encodedSize,
+			  System.IntPtr yuvBuffer,
+			  int yuvBufferSize
+		  );
+		[DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+		  public static extern UIntPtr fmaommf_decoder_inputBuffer(System.IntPtr decoder,System.IntPtr encodedData,int encodedSize);
+		[DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+		  public static extern UIntPtr fmaommf_decoder_outputBuffer(System.IntPtr decoder,System.IntPtr yuvBuffer,int yuvBufferSize,long timeoutUS);
+		[DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+		  public static extern int fmaommf_decoder_getWidth(System.IntPtr decoder);
+		[DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+		  public static extern int fmaommf_decoder_getHeight(System.IntPtr decoder);
+		[DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+		  public static extern int fmaommf_decoder_getOutputWidth(System.IntPtr decoder);
+		[DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+		  public static extern int fmaommf_decoder_getOutputHeight(System.IntPtr decoder);
+		[DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+		  public static extern int fmaommf_decoder_getOutputColorFormat(System.IntPtr decoder);
+		[DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
+		  public static extern int fmaommf_decoder_getOutputStride(System.IntPtr decoder);
+
+        public class FMAOMEncoder : FMAOMCore.FMAOMEncoder
+        {
+            private IntPtr encoder = IntPtr.Zero;
+
+            private CancellationTokenSource cancellationTokenSource_global;
+            private bool stoppedOrCancelled()
+            {
+                return cancellationTokenSource_global.IsCancellationRequested;
+            }
+            private void InitAsyncTokenSource()
+            {
+                cancellationTokenSource_global = new CancellationTokenSource();
+            }
+            private void StopAllAsync()
+            {
+                if (cancellationTokenSource_global != null)
+                {
+                    if (cancellationTokenSource_global.IsCancellationRequested == false)
+                    {
+                        cancellationTokenSource_global.Cancel();
+                    }
+                }
+            }
+                        /// <summary>
+            /// Release allocated memory. Must release the unmanaged resources when they’re no longer needed.
+            /// </summary>
+            public override void Dispose()
+            {
+                if (disposed)
+                    return;
+
+                disposed = true;
+
+                try
+                {
+                    StopAllAsync();
+					
+					if(encoder != IntPtr.Zero)
+					{
+						FMAOMCorePlatformWindows.fmaommf_encoder_close(encoder);
+						encoder = IntPtr.Zero;
+					}
+                    
+
+                    AppendQueueInputYUV.Clear();
+                    AppendQueueOutputFrame.Clear();
+                    GlobalPointerDispose();
+                }
+                finally
+                {
+                    GC.SuppressFinalize(this);
+                }
+            }
+            public override void Release()
+            {
+            }
+            public override void Close()
+            {
+                Dispose();
+            }
+            public override bool Open(int inputWidth, int inputHeight, int inputFramerate, int inputBitrate, FMYUVCore.FMChromaSubsampling inputChromaSubsampling, int maxKeyframeInterval, int motionEstimationLevel, int encodingPassCount, int threadCount, Action<byte[]> inputCallback, ushort inputLabel)
+            {
+                ChromaSubsampling = inputChromaSubsampling;
+                Label = inputLabel;
+                CallbackAction = inputCallback;
+
+                Width = inputWidth;
+                Height = inputHeight;
+                Framerate = inputFramerate;
+                Bitrate = inputBitrate;
+                
+                int bitrate_kbps = Mathf.CeilToInt((float)Bitrate / 1000);
+
+                InitAsyncTokenSource();
+
+                bool result = false;
+
+                threadCount = Mathf.Clamp(threadCount,1,SystemInfo.processorCount / 2);
+
+                encoder = fmaommf_encoder_create(inputWidth, inputHeight, inputFramerate, inputBitrate,maxKeyframeInterval,1,1);
+                
+                if(logPtr == IntPtr.Zero)
+				{
+					logPtr = FMMarshal.AllocHGlobal(logSize);
+				}
+				
+				fmaommf_encoder_setLogBuffer(encoder,logPtr,logSize);
+                
+                
+                int _result = fmaommf_encoder_open(encoder);
+
+                Debug.Log("LOG: " + GetLogString());
+
+                if (encoder != IntPtr.Zero && _result == 0)
+                {
+                    result = true;
+                }
+
+                Debug.Log("FMFM: AOM Encoder Open(MediaFoundation) result: " + _result + " | " + inputWidth + " x " + inputHeight + " | bitrate(kbps): " + bitrate_kbps + " | thread used: " + threadCount);
+
+                Ready = result;
+
+                return result;
+            }
+            public override void Encode(byte[] inputRawData, bool asyncMode)
+            {
+                if(inputRawData == null)
+					return;
+				
+                EncodeYUVToFrame(inputRawData, asyncMode);
+            }
+            public void EncodeYUVToFrame(byte[] inputYUV, bool asyncMode)
+            {
+                if(GetYUVCount() < 2)
+                {
+                    EnqueueYUV(inputYUV);
+                }
+
+                if (Encoding == false)
+                {
+                    Encoding = true;
+                    if (asyncMode == true)
+                    {
+                        Task.Run(() =>
+                        {
+                            EncodeYUVToFrameTask(GetTheLatestYUV());
+                        });
+                    }
+                    else
+                    {
+                        EncodeYUVToFrameTask(GetTheLatestYUV());
+                    }
+                }
+            }
+            public void EncodeYUVToFrameTask(FMFrameData inputYUV)
+            {
+                GlobalPointerAllocation(inputYUV.YUVData.Length);
+
+                byte[] _outputFrame = null;
+
+                try
+                {
+
+                    global_yuvPtr = inputYUV.YUVData.ConvertToIntPtr(global_yuvPtr);
+
+                    int _frame_Size = (int)fmaommf_encoder_encode(encoder, global_yuvPtr, Width, Height, inputYUV.Timestamp, global_framePtr);
+					
+					if(IncludeFMSuffix)
+					{
+						_frame_Size += 4;
+					}
+					
+					if(global_framePtr != IntPtr.Zero && _frame_Size > 16)
+					{
+						_outputFrame = global_framePtr.ConvertToByteArray(_frame_Size);
+					}
+					
+					if(IncludeFMSuffix)
+					{
+						byte[] _w = System.BitConverter.GetBytes((ushort)Width);
+                            byte[] _h = System.BitConverter.GetBytes((ushort)Height);
+
+                            _outputFrame[_outputFrame.Length - 4] = _w[0];
+                            _outputFrame[_outputFrame.Length - 3] = _w[1];
+                            _outputFrame[_outputFrame.Length - 2] = _h[0];
+                            _outputFrame[_outputFrame.Length - 1] = _h[1];
+					}
+                }
+                catch
+                {
+#if UNITY_EDITOR
+                    Debug.LogError("Encode Error!");
+#endif
+                }
+                
+
+                Encoding = false;
+
+                Callback(_outputFrame);
+                    
+            }
+        }
+        
+        public class FMAOMDecoder : FMAOMCore.FMAOMDecoder
+        {
+            private IntPtr decoder = IntPtr.Zero;
+
+            private CancellationTokenSource cancellationTokenSource_global;
+            private bool stoppedOrCancelled()
+            {
+                return cancellationTokenSource_global.IsCancellationRequested;
+            }
+            private void InitAsyncTokenSource()
+            {
+                cancellationTokenSource_global = new CancellationTokenSource();
+            }
+            private void StopAllAsync()
+            {
+                if (cancellationTokenSource_global != null)
+                {
+                    if (cancellationTokenSource_global.IsCancellationRequested == false)
+                    {
+                        cancellationTokenSource_global.Cancel();
+                    }
+                }
+            }
+            /// <summary>
+			/// Release allocated memory. Must release the unmanaged resources when they’re no longer needed.
+			/// </summary>
+			public override void Dispose()
+            {
+                if (disposed)
+                    return;
+
+                disposed = true;
+
+                try
+                {
+                    StopAllAsync();
+
+					if(decoder != IntPtr.Zero)
+					{
+						FMAOMCorePlatformWindows.fmaommf_decoder_close(decoder);
+						decoder = IntPtr.Zero;
+					}
+
+                    
+                    AppendQueueInputFrameBuffer.Clear();
+                    GlobalPointerDispose();
+                }
+                finally
+                {
+                    GC.SuppressFinalize(this);
+                }
+            }
+            public override void Release()
+            {
+            }
+            public override void Close()
+            {
+                Dispose();
+            }
+            public override bool Open(int inputWidth, int inputHeight, int threadCount, Action<FMFrameData> inputCallback, ushort inputLabel)
+            {
+                Label = inputLabel;
+                CallbackAction = inputCallback;
+
+                Width = inputWidth;
+                Height = inputHeight;
+
+
+                InitAsyncTokenSource();
+
+                bool result = false;
+
+                
+
+                decoder = fmaommf_decoder_create(inputWidth, inputHeight,1);
+
+                if(logPtr == IntPtr.Zero)
+				{
+					logPtr = FMMarshal.AllocHGlobal(logSize);
+				}
+				
+				fmaommf_decoder_setLogBuffer(decoder,logPtr,logSize);
+
+                int _result = fmaommf_decoder_open(decoder,logPtr);
+
+                Debug.Log("LOG: " + GetLogString());
+
+                if (decoder != IntPtr.Zero && _result == 0)
+                {
+                    result = true;
+                }
+
+                Debug.Log("FMLOG: AOM Decoder Open(MediaFoundation) result: " + _result + " | " + inputWidth + " x " + inputHeight + " | thread used: " + threadCount);
+
+                Ready = result;
+
+                return result;
+            }
+            public override void Decode(byte[] inputFrameData, bool asyncMode)
+            {
+                if(inputFrameData == null)
+					return;
+				
+                DecodeFrameToYUVAsync(inputFrameData, asyncMode);
+            }
+            public async void DecodeFrameToYUVAsync(byte[] inputFrameData, bool asyncMode)
+            {
+                if (decoder == IntPtr.Zero)
+                    return;
+
+                AppendQueueInputFrameBuffer.Enqueue(inputFrameData);
+
+                if (Decoding == false)
+                {
+                    Decoding = true;
+
+                    int _count = GetFrameCount();
+
+                    FMFrameData _frame = new FMFrameData();
+
+                    if (asyncMode == true)
+                    {
+                        _frame = await Task.Run(() =>
+                        {
+                            while (_count > 0 && !stoppedOrCancelled())
+                            {
+                                byte[] _data;
+                                --_count;
+                                if (AppendQueueInputFrameBuffer.TryDequeue(out _data))
+                                {
+                                    if (_count > 0)
+                                    {
+                                        DecodeFrameToYUV(_data).Dispose();
+                                    }
+                                    else
+                                    {
+                                       return DecodeFrameToYUV(_data);
+                                    }
+                                }
+                            }
+                            return null;
+                        });
+                    }
+                    else
+                    {
+                        while (_count > 0 && !stoppedOrCancelled())
+                        {
+                            byte[] _data;
+                            --_count;
+                            if (AppendQueueInputFrameBuffer.TryDequeue(out _data))
+                            {
+                                if (_count > 0)
+                                {
+                                    DecodeFrameToYUV(_data).Dispose();
+                                }
+                                else
+                                {
+                                    _frame = DecodeFrameToYUV(_data);
+                                }
+                            }
+
+                            await FMCoreTools.AsyncTask.Delay(1);
+                        }
+                    }
+
+                    Callback(_frame);
+                    Decoding = false;
+                }
+
+                await FMCoreTools.AsyncTask.Yield();
+            }
+            public FMFrameData DecodeFrameToYUV(byte[] frameData)
+            {
+                int yuvSize = (Width * Height) * 3;
+                GlobalPointerAllocation(yuvSize);
+
+                FMFrameData data = new FMFrameData();
+                try
+                {
+                    global_framePtr = frameData.ConvertToIntPtr(global_framePtr);
+                    data.YUVPtr = global_yuvPtr;
+                    data.ProtectYUVPtr = true;
+
+                    int _sSize = frameData.Length;
+                    
+					if(IncludeFMSuffix)
+					{
+						_sSize -= 4;
+					}
+                    
+                    int _result = (int)fmaommf_decoder_decode(decoder, global_framePtr, _sSize, global_yuvPtr, yuvSize);
+                    
+                    if(_result > 0)
+                    {
+                        data.YUVLayout = FMYUVCore.FMYUVLayout.SemiPlanar;
+                        data.Width = Width;
+                        data.Height = Height;
+                        data.Stride = fmaommf_decoder_getOutputStride(decoder);
+                        data.ChromaSubsampling = FMYUVCore.FMChromaSubsampling.Subsampling420;
+                        data.YUVPtrLength = yuvSize;
+                    }
+                    else
+                    {
+                        data.Dispose();
+                    }
+                        
+                    Debug.Log("AV1 Decode _size: " + _result + " | " + data.Width + " x " + data.Height + " | " + GetLogString());
+                }
+                catch
+                {
+                    data.Dispose();
+                }
+
+                return data;
+            }
+        }
+
+    }
+}
