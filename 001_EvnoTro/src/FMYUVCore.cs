@@ -36,6 +36,8 @@ namespace EvnoTro
             Planar = 1,         // All Y first, then all U, then all V
             SemiPlanar = 2,     // Y plane separate, U and V interleaved
             Packed = 3,         // Data is interleaved per pixel (e.g. Y0 U0 V0 Y1 U1 V1...)
+            NV12 = 4,           // Y plane separate, then U and V interleaved (U0 V0 U1 V1...)
+            NV21 = 5,           // Y plane separate, then V and U interleaved (V0 U0 V1 U1...)
         }
 
 

@@ -47,6 +47,8 @@ namespace EvnoTro.FMDesktop
         public FMDesktop(int inputDisplayIndex, bool inputShowCursor, bool inputSupportHiDPI)
         {
             displayIndex = inputDisplayIndex;
+            showCursor = inputShowCursor;
+            supportHiDPI = inputSupportHiDPI;
         }
 
         /// <summary>
@@ -290,13 +292,21 @@ namespace EvnoTro.FMDesktop
 
         public static int GetMonitorCount()
         {
-            return FMDesktopCorePlatformWindows.GetMonitorCount();
+#if UNITY_STANDALONE_OSX
+            return FMDesktopCorePlatformApple.GetMonitorCount();
+#else
+            return FMDesktopCorePlatformLinux.GetMonitorCount();
+#endif
         }
 
         public static FMDesktopReader CreateFMDesktopReader()
         {
             Debug.Log("Create??");
-            return new FMDesktopCorePlatformWindows.FMDesktopReader();
+#if UNITY_STANDALONE_OSX
+            return new FMDesktopCorePlatformApple.FMDesktopReader();
+#else
+            return new FMDesktopCorePlatformLinux.FMDesktopReader();
+#endif
         }
 
         public class FMDesktopReader : IDisposable

@@ -4,8 +4,7 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using UnityEngine;
 
-using FMCoreTools;
-using FMCoreTools.FMSys;
+using static EvnoTro.FMCoreTools;
 
 namespace EvnoTro.FMDesktop
 {

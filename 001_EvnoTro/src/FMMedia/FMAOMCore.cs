@@ -143,18 +143,14 @@ namespace EvnoTro.FMMedia
                 // Check if this is the OBU we're interested in
                 if (obuType == (int)OBUType)
                 {
-                    // Before the extension step, sizeStart - 1 points at the header byte only when
-                    // no extension byte is present. The extension step and the size-field step
-                    // then both count back from that point.
+                    // sizeStart - 1 points at the header byte when no extension byte is present,
+                    // and at the extension byte when one is, so the extension step counts back one
+                    // more. The leb128 size field lies between sizeStart and payloadStart and is
+                    // already inside the copied range.
                     int obuStart = sizeStart - 1;   // Start of OBU header
 
                     // Include extension header if present
                     if (isExtensionPresent) { obuStart--; }
-
-                    // Include leb128 size field
-                    int obuStart_Delta = payloadStart - sizeStart;
-
-                    obuStart -= obuStart_Delta;
 
                     // Clamping to 0 keeps Array.Copy in range when the computed start falls before
                     // the buffer.
@@ -216,10 +212,9 @@ namespace EvnoTro.FMMedia
                 byte obuHeader = av1Frame[offset++];
                 FMAOM_OBU_TYPE obuType = (FMAOM_OBU_TYPE)((obuHeader >> 3) & 0x0F); // OBU type at bits 1-4
                 bool hasExtensionHeader = (obuHeader & 0x04) != 0; // Bit 2
-                // This flag is true when bit 1 is clear, the opposite of the test in
-                // ExtractAV1OBU. The OBU is parsed only when this flag is true. Otherwise offset
-                // does not advance past the payload, and the next byte is read as a new header.
-                bool hasSizeField = (obuHeader & 0x02) == 0; // Bit 1
+                // The OBU is parsed only when it has a size field. Otherwise offset does not
+                // advance past the payload, and the next byte is read as a new header.
+                bool hasSizeField = (obuHeader & 0x02) != 0; // Bit 1
 
                 // Skip extension header if present
                 if (hasExtensionHeader)
@@ -284,10 +279,10 @@ namespace EvnoTro.FMMedia
                             break; // Incomplete frame header
                         }
                         byte frameHeader = av1Frame[frameOffset++];
-                        // The top two bits of the first payload byte are taken as the frame type,
-                        // and bit 3 as the show flag.
-                        int frameType = (frameHeader >> 6) & 0x03; // Frame type at bits 6-7
-                        bool showFrame = (frameHeader >> 3 & 0x01) != 0; // Show frame at bit 3
+                        // The first payload byte starts with show_existing_frame (bit 7), then the
+                        // frame type (bits 5-6) and the show flag (bit 4).
+                        int frameType = (frameHeader >> 5) & 0x03; // Frame type at bits 5-6
+                        bool showFrame = (frameHeader >> 4 & 0x01) != 0; // Show frame at bit 4
 
                         if (frameType == 0 && showFrame) // KEY_FRAME = 0
                         {

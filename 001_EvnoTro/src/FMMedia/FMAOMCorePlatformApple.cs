@@ -3,8 +3,8 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using AOT;
-using FMCoreTools;
-using EvnoTro.FMYUVCore;
+using static EvnoTro.FMCoreTools;
+using static EvnoTro.FMYUVCore;
 using UnityEngine;
 
 namespace EvnoTro.FMMedia

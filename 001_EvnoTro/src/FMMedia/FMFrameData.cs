@@ -1,6 +1,6 @@
 using System;
 using Unity.Collections;
-using EvnoTro.FMYUVCore;
+using static EvnoTro.FMYUVCore;
 using UnityEngine;
 
 namespace EvnoTro.FMMedia

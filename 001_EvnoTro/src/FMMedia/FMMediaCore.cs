@@ -146,7 +146,7 @@ namespace EvnoTro.FMMedia
 
         public static int GetVP9Bitrate(int inputWidth, int inputHeight, int inputFramerate, float inputQualityScale01)
         {
-            float qualityFactor = Mathf.Lerp(35.0f, 0.013f, inputQualityScale01);
+            float qualityFactor = Mathf.Lerp(0.0035f, 0.013f, inputQualityScale01);
             int result = (int)(inputWidth * inputHeight * inputFramerate * qualityFactor * 8);
             if (result < 100) result = 100;
             return result;
@@ -317,7 +317,7 @@ namespace EvnoTro.FMMedia
                                (data[offset + 2] << 8) |
                                data[offset + 3];
 
-            if (nalUnitLength <= 0 || nalUnitLength + 4 > data.Length)
+            if (nalUnitLength <= 0 || nalUnitLength + 4 > data.Length - offset)
                 return result;  // Invalid or incomplete NAL
 
             // Byte after 4-byte length is the NAL header
@@ -369,6 +369,8 @@ namespace EvnoTro.FMMedia
                 }
                 end++;
             }
+            // No later start code: the unit runs to the end of the data
+            if (end > data.Length - 4) end = data.Length;
 
             length = end - offset;
 

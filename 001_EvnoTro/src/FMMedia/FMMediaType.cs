@@ -27,6 +27,14 @@ namespace EvnoTro.FMMedia
         SampleRate48000Hz = 48000,
     }
 
+    /// <summary>
+    /// Each value is the frame length in milliseconds.
+    /// </summary>
+    public enum FMMediaAudioFrameDuration
+    {
+        Frame20ms = 20,
+    }
+
     public enum FMMediaCubemapSampleRate
     {
         VeryHigh = 4096,

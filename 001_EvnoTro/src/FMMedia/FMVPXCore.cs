@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Threading;
 using UnityEngine;
-using static FMCoreTools;
+using static EvnoTro.FMCoreTools;
 
 namespace EvnoTro.FMMedia
 {
@@ -65,9 +65,9 @@ namespace EvnoTro.FMMedia
             if ((data[0] >> 6) != 2)
                 return false;
 
-            // Check profile (bits 4-5)
-            byte low_bit = (byte)((data[0] >> 4) & 1);
-            byte high_bit = (byte)((data[0] >> 5) & 1);
+            // Check profile (bits 4-5): the low bit comes first, at bit 5
+            byte low_bit = (byte)((data[0] >> 5) & 1);
+            byte high_bit = (byte)((data[0] >> 4) & 1);
             int profile = low_bit | (high_bit << 1);
 
             // Check frame_type (bit 3)

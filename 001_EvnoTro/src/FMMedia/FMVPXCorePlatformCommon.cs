@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using static EvnoTro.FMMedia.FMVPXCore;
-using static FMCoreTools;
+using static EvnoTro.FMCoreTools;
 
 #if UNITY_EDITOR
 using UnityEditor;

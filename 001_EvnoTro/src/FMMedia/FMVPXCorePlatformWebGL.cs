@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.Events;
 using static EvnoTro.FMMedia.FMVPXCore;
-using static FMCoreTools;
+using static EvnoTro.FMCoreTools;
 
 #if UNITY_EDITOR
 using UnityEditor;

@@ -1,4 +1,4 @@
-using EvnoTro.FMYUV;
+using static EvnoTro.FMYUVCore;
 using System;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;

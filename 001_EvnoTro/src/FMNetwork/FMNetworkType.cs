@@ -16,6 +16,17 @@ namespace EvnoTro.FMNetwork
         networkFunction = 11,
     }
 
+    /// <summary>
+    /// Which parts of a transform a sync record carries; the flags combine.
+    /// </summary>
+    [System.Flags]
+    public enum FMNetworkTransformSyncType
+    {
+        Position = 1,
+        Rotation = 2,
+        LocalScale = 4,
+    }
+
     public enum FMDataStreamType
     {
         Receiver,

@@ -3,7 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
 using System.Collections.Concurrent;
-using FMCoreTools;
+using static EvnoTro.FMCoreTools;
 using System.Runtime.InteropServices;
 
 namespace EvnoTro.FMMedia

@@ -1,5 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using UnityEngine;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
 
@@ -22,7 +24,7 @@ using Unity.Collections.LowLevel.Unsafe;
 namespace EvnoTro
 {
     /// More safe and performance utility class for unsafe operations and type conversions.
-    public static class RalviNia
+    public static class FMCoreTools
     {
         /// <summary>
         /// Converts a byte array (Int16 format) to a float array normalized between -1.0f and 1.0f.
@@ -357,7 +359,7 @@ namespace EvnoTro
         /// allocated.</param>
         /// <returns>An IntPtr representing the address of the unmanaged memory containing the copied data. Returns IntPtr.Zero if
         /// the source array is null.</returns>
-        public static unsafe IntPtr ConvertToIntPtr(byte[] source, IntPtr destination)
+        public static unsafe IntPtr ConvertToIntPtr(this byte[] source, IntPtr destination)
         {
             if (source == null) return IntPtr.Zero;
 
@@ -413,6 +415,71 @@ namespace EvnoTro
                 // The bit patterns are kept. For example, sbyte -1 becomes byte 255, and ToArray
                 // returns an independent copy.
                 return new Span<byte>(pSbyteArray, sbyteArray.Length).ToArray();
+            }
+        }
+        /// <summary>
+        /// Copies length bytes from unmanaged memory into a new byte array.
+        /// </summary>
+        /// <param name="source">The unmanaged memory to read; it stays owned by the caller.</param>
+        /// <param name="length">The number of bytes to copy.</param>
+        public static byte[] ConvertToByteArray(this IntPtr source, int length)
+        {
+            byte[] byteArray = new byte[length];
+            Marshal.Copy(source, byteArray, 0, length);
+            return byteArray;
+        }
+        /// <summary>
+        /// Loads length bytes from unmanaged memory into the texture and uploads it.
+        /// </summary>
+        public static void LoadRawTextureData(IntPtr sourcePtr, int length, ref Texture2D texture, bool updateMipmaps)
+        {
+            texture.LoadRawTextureData(sourcePtr, length);
+            texture.Apply(updateMipmaps);
+        }
+        /// <summary>
+        /// Loads the bytes of a NativeArray into the texture and uploads it.
+        /// </summary>
+        public static void LoadRawTextureData(NativeArray<byte> nativeArray, ref Texture2D texture, bool updateMipmaps)
+        {
+            texture.LoadRawTextureData(nativeArray);
+            texture.Apply(updateMipmaps);
+        }
+        /// <summary>
+        /// Milliseconds from startTickCount to currentTickCount, two Environment.TickCount
+        /// readings. The subtraction wraps with the counter, so a reading taken after the counter
+        /// passed int.MaxValue still gives the elapsed time.
+        /// </summary>
+        public static int EnvironmentTickCountDelta(int currentTickCount, int startTickCount)
+        {
+            return unchecked(currentTickCount - startTickCount);
+        }
+        /// <summary>
+        /// Unmanaged memory for the native libraries; what AllocHGlobal gives is released with
+        /// FreeHGlobal.
+        /// </summary>
+        public static class FMMarshal
+        {
+            public static IntPtr AllocHGlobal(int length)
+            {
+                return Marshal.AllocHGlobal(length);
+            }
+            public static void FreeHGlobal(IntPtr pointer)
+            {
+                Marshal.FreeHGlobal(pointer);
+            }
+        }
+        /// <summary>
+        /// Awaitable waits for the async encode and decode loops.
+        /// </summary>
+        public static class AsyncTask
+        {
+            public static Task Delay(int milliseconds)
+            {
+                return Task.Delay(milliseconds);
+            }
+            public static async Task Yield()
+            {
+                await Task.Yield();
             }
         }
     }
