@@ -1,6 +1,9 @@
 // Example host for EvnoTro: does the engine's part (creates the package's classes and drives
 // them) for one job a command.
 using System;
+using System.IO;
+using System.Linq;
+using EvnoTro.FMZip;
 using EvnoTro.TORNETEC;
 using UnityEngine;
 
@@ -11,8 +14,9 @@ static class Program
         switch (args.Length > 0 ? args[0] : "")
         {
             case "demo": return Demo();
+            case "zip" when args.Length > 1: return Zip(args[1]);
         }
-        Console.WriteLine("usage: dotnet run --project example -- demo");
+        Console.WriteLine("usage: dotnet run --project example -- demo | zip FILE");
         return 2;
     }
 
@@ -31,6 +35,16 @@ static class Program
             Console.WriteLine($"frame {frame}: position {gameObject.transform.position}");
         }
         Console.WriteLine("material colour " + gameObject.GetComponent<Renderer>().material.color);
+        return 0;
+    }
+
+    // Gzip a file through FMZipCore and back.
+    static int Zip(string path)
+    {
+        byte[] input = File.ReadAllBytes(path);
+        byte[] compressed = FMZipCore.Compress(input, FMZipCompressionLevel.Z_DEFAULT_COMPRESSION);
+        byte[] output = FMZipCore.Decompress(compressed);
+        Console.WriteLine($"{path}: {input.Length} bytes, compressed {compressed?.Length ?? 0} bytes, decompressed {output?.Length ?? 0} bytes, equal: {output != null && output.SequenceEqual(input)}");
         return 0;
     }
 }
