@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using EvnoTro.FMMedia;
 using EvnoTro.FMZip;
 using EvnoTro.TORNETEC;
 using UnityEngine;
@@ -15,8 +16,9 @@ static class Program
         {
             case "demo": return Demo();
             case "zip" when args.Length > 1: return Zip(args[1]);
+            case "jpeg" when args.Length > 1: return Jpeg(args[1]);
         }
-        Console.WriteLine("usage: dotnet run --project example -- demo | zip FILE");
+        Console.WriteLine("usage: dotnet run --project example -- demo | zip FILE | jpeg OUT.jpg");
         return 2;
     }
 
@@ -45,6 +47,34 @@ static class Program
         byte[] compressed = FMZipCore.Compress(input, FMZipCompressionLevel.Z_DEFAULT_COMPRESSION);
         byte[] output = FMZipCore.Decompress(compressed);
         Console.WriteLine($"{path}: {input.Length} bytes, compressed {compressed?.Length ?? 0} bytes, decompressed {output?.Length ?? 0} bytes, equal: {output != null && output.SequenceEqual(input)}");
+        return 0;
+    }
+
+    // A generated picture to a JPEG file with FMEncodeToJPEG, then back to YUV with FMJPEGDecoder.
+    static int Jpeg(string path)
+    {
+        const int width = 320, height = 240;
+        var texture = new Texture2D(width, height, TextureFormat.RGBA32, false);
+        var pixels = new byte[width * height * 4];
+        for (int y = 0; y < height; y++)
+            for (int x = 0; x < width; x++)
+            {
+                int i = (y * width + x) * 4;
+                bool ring = Math.Abs(Math.Sqrt((x - 160) * (x - 160) + (y - 120) * (y - 120)) - 80) < 12;
+                pixels[i] = (byte)(ring ? 255 : x * 255 / width);
+                pixels[i + 1] = (byte)(ring ? 220 : y * 255 / height);
+                pixels[i + 2] = (byte)(ring ? 0 : 160);
+                pixels[i + 3] = 255;
+            }
+        texture.LoadRawTextureData(pixels);
+        byte[] jpeg = texture.FMEncodeToJPEG(false, 90);
+        File.WriteAllBytes(path, jpeg);
+        Console.WriteLine($"{path}: {jpeg.Length} bytes");
+
+        FMJPEGCore.FMJPEGDecoder decoder = FMJPEGCore.CreateDecoder(false);
+        decoder.Open(frame => Console.WriteLine($"decoded: {frame.Width} x {frame.Height}, {frame.ChromaSubsampling}, {frame.YUVLayout}"), 1);
+        decoder.Decode(jpeg, false);
+        decoder.Dispose();
         return 0;
     }
 }
