@@ -7,6 +7,7 @@ using EvnoTro.FMMedia;
 using EvnoTro.FMZip;
 using EvnoTro.TORNETEC;
 using UnityEngine;
+using static EvnoTro.FMYUVCore;
 
 static class Program
 {
@@ -17,8 +18,9 @@ static class Program
             case "demo": return Demo();
             case "zip" when args.Length > 1: return Zip(args[1]);
             case "jpeg" when args.Length > 1: return Jpeg(args[1]);
+            case "vpx" when args.Length > 1 && (args[1] == "8" || args[1] == "9"): return Vpx(args[1] == "8" ? FMMediaVPXVersion.VP8 : FMMediaVPXVersion.VP9);
         }
-        Console.WriteLine("usage: dotnet run --project example -- demo | zip FILE | jpeg OUT.jpg");
+        Console.WriteLine("usage: dotnet run --project example -- demo | zip FILE | jpeg OUT.jpg | vpx 8|9");
         return 2;
     }
 
@@ -74,6 +76,41 @@ static class Program
         FMJPEGCore.FMJPEGDecoder decoder = FMJPEGCore.CreateDecoder(false);
         decoder.Open(frame => Console.WriteLine($"decoded: {frame.Width} x {frame.Height}, {frame.ChromaSubsampling}, {frame.YUVLayout}"), 1);
         decoder.Decode(jpeg, false);
+        decoder.Dispose();
+        return 0;
+    }
+
+    // Planar 4:2:0 of a gradient that moves with the frame number.
+    static byte[] MovingGradient(int width, int height, int frame)
+    {
+        var yuv = new byte[width * height * 3 / 2];
+        for (int y = 0; y < height; y++)
+            for (int x = 0; x < width; x++)
+                yuv[y * width + x] = (byte)(16 + (x * 2 + y + frame * 6) % 220);
+        Array.Fill(yuv, (byte)128, width * height, width * height / 2);
+        return yuv;
+    }
+
+    // A few generated frames through FMVPXCore's encoder and decoder, one frame a host tick.
+    static int Vpx(FMMediaVPXVersion version)
+    {
+        const int width = 160, height = 120, fps = 30;
+        FMVPXCore.FMVPXEncoder encoder = FMVPXCore.CreateFMVPXEncoder(version);
+        FMVPXCore.FMVPXDecoder decoder = FMVPXCore.CreateFMVPXDecoder();
+        decoder.Open(width, height, 1, version, frame => Console.WriteLine($"  decoded {frame.Width} x {frame.Height}, {frame.ChromaSubsampling}"), 1);
+        encoder.Open(width, height, fps, FMMediaCore.GetVPXBitrate(width, height, fps, 0.5f, version), FMChromaSubsampling.Subsampling420, 5,
+            (int)FMMediaMotionEstimationLevel.Balanced, 1, 2, version, frame =>
+            {
+                bool key = version == FMMediaVPXVersion.VP8 ? FMVPXCore.IsVP8Keyframe(frame, out _, out _) : FMVPXCore.IsVP9Keyframe(frame, out _, out _);
+                Console.WriteLine($"{version} frame: {frame.Length} bytes, keyframe: {key}");
+                decoder.Decode(frame, false);
+            }, 1);
+        for (int index = 0; index < 8; index++)
+        {
+            encoder.Encode(MovingGradient(width, height, index), false);
+            System.Threading.Thread.Sleep(1000 / fps);
+        }
+        encoder.Dispose();
         decoder.Dispose();
         return 0;
     }

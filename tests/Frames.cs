@@ -50,5 +50,14 @@ sealed class Callbacks<T>
         return value;
     }
 
+    /// <summary>The next value, once the codec has also cleared its busy flag, which some clear
+    /// only after the callback returns: a frame handed in before then is queued, not coded.</summary>
+    public T Next(Func<bool> busy)
+    {
+        T value = Next();
+        Assert.True(System.Threading.SpinWait.SpinUntil(() => !busy(), TimeSpan.FromSeconds(10)), "still busy");
+        return value;
+    }
+
     public bool None() { return !received.TryTake(out _, TimeSpan.FromMilliseconds(300)); }
 }
