@@ -18,9 +18,10 @@ static class Program
             case "demo": return Demo();
             case "zip" when args.Length > 1: return Zip(args[1]);
             case "jpeg" when args.Length > 1: return Jpeg(args[1]);
+            case "aom": return Aom();
             case "vpx" when args.Length > 1 && (args[1] == "8" || args[1] == "9"): return Vpx(args[1] == "8" ? FMMediaVPXVersion.VP8 : FMMediaVPXVersion.VP9);
         }
-        Console.WriteLine("usage: dotnet run --project example -- demo | zip FILE | jpeg OUT.jpg | vpx 8|9");
+        Console.WriteLine("usage: dotnet run --project example -- demo | zip FILE | jpeg OUT.jpg | vpx 8|9 | aom");
         return 2;
     }
 
@@ -103,6 +104,29 @@ static class Program
             {
                 bool key = version == FMMediaVPXVersion.VP8 ? FMVPXCore.IsVP8Keyframe(frame, out _, out _) : FMVPXCore.IsVP9Keyframe(frame, out _, out _);
                 Console.WriteLine($"{version} frame: {frame.Length} bytes, keyframe: {key}");
+                decoder.Decode(frame, false);
+            }, 1);
+        for (int index = 0; index < 8; index++)
+        {
+            encoder.Encode(MovingGradient(width, height, index), false);
+            System.Threading.Thread.Sleep(1000 / fps);
+        }
+        encoder.Dispose();
+        decoder.Dispose();
+        return 0;
+    }
+
+    // A few generated frames through FMAOMCore's encoder and decoder, one frame a host tick.
+    static int Aom()
+    {
+        const int width = 160, height = 120, fps = 30;
+        FMAOMCore.FMAOMEncoder encoder = FMAOMCore.CreateFMAOMEncoder();
+        FMAOMCore.FMAOMDecoder decoder = FMAOMCore.CreateFMAOMDecoder();
+        decoder.Open(width, height, 1, frame => Console.WriteLine($"  decoded {frame.Width} x {frame.Height}, {frame.ChromaSubsampling}"), 1);
+        encoder.Open(width, height, fps, FMMediaCore.GetAV1Bitrate(width, height, fps, 0.5f), FMChromaSubsampling.Subsampling420, 5,
+            (int)FMMediaMotionEstimationLevel.Balanced, 1, 2, frame =>
+            {
+                Console.WriteLine($"AV1 frame: {frame.Length} bytes, keyframe: {FMAOMCore.IsAV1Keyframe(frame, out _, out _)}");
                 decoder.Decode(frame, false);
             }, 1);
         for (int index = 0; index < 8; index++)
