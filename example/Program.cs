@@ -19,9 +19,10 @@ static class Program
             case "zip" when args.Length > 1: return Zip(args[1]);
             case "jpeg" when args.Length > 1: return Jpeg(args[1]);
             case "aom": return Aom();
+            case "opus": return Opus();
             case "vpx" when args.Length > 1 && (args[1] == "8" || args[1] == "9"): return Vpx(args[1] == "8" ? FMMediaVPXVersion.VP8 : FMMediaVPXVersion.VP9);
         }
-        Console.WriteLine("usage: dotnet run --project example -- demo | zip FILE | jpeg OUT.jpg | vpx 8|9 | aom");
+        Console.WriteLine("usage: dotnet run --project example -- demo | zip FILE | jpeg OUT.jpg | vpx 8|9 | aom | opus");
         return 2;
     }
 
@@ -134,6 +135,29 @@ static class Program
             encoder.Encode(MovingGradient(width, height, index), false);
             System.Threading.Thread.Sleep(1000 / fps);
         }
+        encoder.Dispose();
+        decoder.Dispose();
+        return 0;
+    }
+
+    // Half a second of a 440 Hz tone, 16 kHz mono, through FMOPUSCore in 20 ms frames.
+    static int Opus()
+    {
+        const int sampleRate = 16000;
+        int frameSize = FMOPUSCore.GetFrameSize(sampleRate);
+        var tone = new byte[sampleRate];
+        for (int i = 0; i < tone.Length / 2; i++)
+            BitConverter.TryWriteBytes(tone.AsSpan(i * 2), (short)(16000 * Math.Sin(2 * Math.PI * 440 * i / sampleRate)));
+
+        FMOPUSCore.FMOPUSDecoder decoder = FMOPUSCore.CreateDecoder();
+        decoder.Open(sampleRate, 1, pcm => Console.WriteLine($"  decoded {pcm.Length / 2} samples"), 1);
+        FMOPUSCore.FMOPUSEncoder encoder = FMOPUSCore.CreateEncoder();
+        encoder.Open(sampleRate, 1, FMOPUSCore.StreamMode.Voip, FMOPUSCore.GetMaxPacketSize(), packet =>
+        {
+            Console.WriteLine($"opus packet: {packet.Length} bytes");
+            decoder.Decode(packet, frameSize, 16, false, false);
+        }, 1);
+        encoder.Encode(tone, tone.Length / FMOPUSCore.GetFrameByteCount(frameSize, 1, 16), 16, false, false);
         encoder.Dispose();
         decoder.Dispose();
         return 0;
