@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using EvnoTro.FMDesktop;
 using EvnoTro.FMMedia;
 using EvnoTro.FMZip;
 using EvnoTro.TORNETEC;
@@ -20,9 +21,10 @@ static class Program
             case "jpeg" when args.Length > 1: return Jpeg(args[1]);
             case "aom": return Aom();
             case "opus": return Opus();
+            case "desktop": return Desktop();
             case "vpx" when args.Length > 1 && (args[1] == "8" || args[1] == "9"): return Vpx(args[1] == "8" ? FMMediaVPXVersion.VP8 : FMMediaVPXVersion.VP9);
         }
-        Console.WriteLine("usage: dotnet run --project example -- demo | zip FILE | jpeg OUT.jpg | vpx 8|9 | aom | opus");
+        Console.WriteLine("usage: dotnet run --project example -- demo | zip FILE | jpeg OUT.jpg | vpx 8|9 | aom | opus | desktop");
         return 2;
     }
 
@@ -161,5 +163,26 @@ static class Program
         encoder.Dispose();
         decoder.Dispose();
         return 0;
+    }
+
+    // One frame of the X display's first screen through FMDesktop, asked for once a host tick.
+    static int Desktop()
+    {
+        var desktop = new FMDesktop(0, true, false);
+        for (int tick = 0; tick < 200; tick++)
+        {
+            desktop.RequestUpdate(false);
+            if (desktop.UpdateFrameTask().Result && desktop.GetFrameWidth() > 0)
+            {
+                byte[] bgra = desktop.GetTextureFrame().GetRawTextureData();
+                Console.WriteLine($"frame {desktop.GetFrameWidth()} x {desktop.GetFrameHeight()} at origin {desktop.GetFrameOrigin()}, first pixel BGRA {bgra[0]},{bgra[1]},{bgra[2]},{bgra[3]}");
+                desktop.Close();
+                return 0;
+            }
+            System.Threading.Thread.Sleep(10);
+        }
+        Console.WriteLine("no frame: is there an X display at DISPLAY?");
+        desktop.Close();
+        return 1;
     }
 }
