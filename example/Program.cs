@@ -22,9 +22,10 @@ static class Program
             case "aom": return Aom();
             case "opus": return Opus();
             case "desktop": return Desktop();
+            case "codecs": return Codecs();
             case "vpx" when args.Length > 1 && (args[1] == "8" || args[1] == "9"): return Vpx(args[1] == "8" ? FMMediaVPXVersion.VP8 : FMMediaVPXVersion.VP9);
         }
-        Console.WriteLine("usage: dotnet run --project example -- demo | zip FILE | jpeg OUT.jpg | vpx 8|9 | aom | opus | desktop");
+        Console.WriteLine("usage: dotnet run --project example -- demo | zip FILE | jpeg OUT.jpg | vpx 8|9 | aom | opus | desktop | codecs");
         return 2;
     }
 
@@ -184,5 +185,14 @@ static class Program
         Console.WriteLine("no frame: is there an X display at DISPLAY?");
         desktop.Close();
         return 1;
+    }
+
+    // The codec list that FMMediaCore asks the native library for, and the flags it sets.
+    static int Codecs()
+    {
+        Console.Write(FMMediaCore.GetAllMFCodecsAsync().Result.TrimEnd('\0'));
+        Console.WriteLine($"native encoders: VP8 {FMMediaCore.GetNativeEncoder_VP8()}, VP9 {FMMediaCore.GetNativeEncoder_VP9()}, AV1 {FMMediaCore.GetNativeEncoder_AV1()}, AVC {FMMediaCore.GetNativeEncoder_AVC()}");
+        Console.WriteLine($"native decoders: VP8 {FMMediaCore.GetNativeDecoder_VP8()}, VP9 {FMMediaCore.GetNativeDecoder_VP9()}, AV1 {FMMediaCore.GetNativeDecoder_AV1()}, AVC {FMMediaCore.GetNativeDecoder_AVC()}");
+        return 0;
     }
 }
