@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using EvnoTro;
 using EvnoTro.FMDesktop;
 using EvnoTro.FMMedia;
 using EvnoTro.FMZip;
@@ -23,9 +24,10 @@ static class Program
             case "opus": return Opus();
             case "desktop": return Desktop();
             case "codecs": return Codecs();
+            case "yuv": return Yuv();
             case "vpx" when args.Length > 1 && (args[1] == "8" || args[1] == "9"): return Vpx(args[1] == "8" ? FMMediaVPXVersion.VP8 : FMMediaVPXVersion.VP9);
         }
-        Console.WriteLine("usage: dotnet run --project example -- demo | zip FILE | jpeg OUT.jpg | vpx 8|9 | aom | opus | desktop | codecs");
+        Console.WriteLine("usage: dotnet run --project example -- demo | zip FILE | jpeg OUT.jpg | vpx 8|9 | aom | opus | desktop | codecs | yuv");
         return 2;
     }
 
@@ -193,6 +195,28 @@ static class Program
         Console.Write(FMMediaCore.GetAllMFCodecsAsync().Result.TrimEnd('\0'));
         Console.WriteLine($"native encoders: VP8 {FMMediaCore.GetNativeEncoder_VP8()}, VP9 {FMMediaCore.GetNativeEncoder_VP9()}, AV1 {FMMediaCore.GetNativeEncoder_AV1()}, AVC {FMMediaCore.GetNativeEncoder_AVC()}");
         Console.WriteLine($"native decoders: VP8 {FMMediaCore.GetNativeDecoder_VP8()}, VP9 {FMMediaCore.GetNativeDecoder_VP9()}, AV1 {FMMediaCore.GetNativeDecoder_AV1()}, AVC {FMMediaCore.GetNativeDecoder_AVC()}");
+        return 0;
+    }
+
+    // A generated texture to YUV bytes with FMYUVEncoder, and the bytes back with FMYUVDecoder.
+    static int Yuv()
+    {
+        const int width = 64, height = 32;
+        var texture = new Texture2D(width, height, TextureFormat.RGBA32, false);
+        var pixels = new byte[width * height * 4];
+        for (int i = 0; i < pixels.Length; i++) pixels[i] = (byte)(i % 4 == 3 ? 255 : i * 3);
+        texture.LoadRawTextureData(pixels);
+
+        var encoder = new FMYUVEncoder();
+        var decoder = new FMYUVDecoder();
+        encoder.Encode(texture, width, height, FMYUVLayout.Planar, FMChromaSubsampling.Subsampling420, false, 0, (bytes, index) =>
+        {
+            Console.WriteLine($"encoded {bytes.Length} bytes (frame {index})");
+            var frame = new FMFrameData { Width = width, Height = height, YUVData = bytes[..(width * height * 3)], YUVLayout = FMYUVLayout.Planar, ChromaSubsampling = FMChromaSubsampling.Subsampling420 };
+            decoder.Decode(frame, FMYUVLayout.Planar, rgb => Console.WriteLine($"decoded texture {rgb.width} x {rgb.height}"), true);
+        });
+        encoder.Dispose();
+        decoder.Dispose();
         return 0;
     }
 }

@@ -427,7 +427,8 @@ namespace EvnoTro
                     else
                     {
                         // Synchronous path: it stalls until the GPU finishes, then reads through
-                        // the CPU texture.
+                        // the CPU texture. The frame is read back here, so it is no longer pending.
+                        EncodingCountDecrease();
                         RenderTexture.active = inputRT;
                         texture2D_yuv.ReadPixels(new Rect(0, 0, inputRT.width, inputRT.height), 0, 0);
                         texture2D_yuv.Apply();
