@@ -97,8 +97,6 @@ namespace UnityEngine
         public TextureFormat format { get; }
         public bool isReadable { get; private set; } = true;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear = false)
         {
             format = textureFormat;

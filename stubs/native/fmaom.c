@@ -106,17 +106,8 @@ size_t fmaom_encoder_encode(fmaom_encoder *e, const unsigned char *yuv, int widt
     aom_codec_iter_t iter = NULL;
     const aom_codec_cx_pkt_t *packet;
     while ((packet = aom_codec_get_cx_data(&e->codec, &iter)))
-    {
-        if (packet->kind != AOM_CODEC_CX_FRAME_PKT)
-            continue;
-        if (written + packet->data.frame.sz > capacity)
-            fits = 0;
-        else
-        {
-            memcpy(out + written, packet->data.frame.buf, packet->data.frame.sz);
-            written += packet->data.frame.sz;
-        }
-    }
+        if (packet->kind == AOM_CODEC_CX_FRAME_PKT)
+            fm_append_packet(out, capacity, &written, &fits, packet->data.frame.buf, packet->data.frame.sz);
     return fits ? written : 0;
 }
 

@@ -103,6 +103,19 @@ static inline long fm_pack_planes(unsigned char *const *planes, const int *strid
     return size;
 }
 
+/* Appends one compressed packet to out when it fits in capacity; otherwise marks the frame as not
+ * fitting, so that the encode gives 0. */
+static inline void fm_append_packet(unsigned char *out, size_t capacity, size_t *written, int *fits, const void *packet, size_t size)
+{
+    if (*written + size > capacity)
+        *fits = 0;
+    else
+    {
+        memcpy(out + *written, packet, size);
+        *written += size;
+    }
+}
+
 /* The next timestamp in milliseconds: codecs want them rising, and two frames may share one. */
 static inline long long fm_next_pts(float seconds, long long *last)
 {

@@ -107,17 +107,8 @@ size_t fmvpx_encoder_encode(fmvpx_encoder *e, const unsigned char *yuv, int widt
     vpx_codec_iter_t iter = NULL;
     const vpx_codec_cx_pkt_t *packet;
     while ((packet = vpx_codec_get_cx_data(&e->codec, &iter)))
-    {
-        if (packet->kind != VPX_CODEC_CX_FRAME_PKT)
-            continue;
-        if (written + packet->data.frame.sz > capacity)
-            fits = 0;
-        else
-        {
-            memcpy(out + written, packet->data.frame.buf, packet->data.frame.sz);
-            written += packet->data.frame.sz;
-        }
-    }
+        if (packet->kind == VPX_CODEC_CX_FRAME_PKT)
+            fm_append_packet(out, capacity, &written, &fits, packet->data.frame.buf, packet->data.frame.sz);
     return fits ? written : 0;
 }
 
