@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using EvnoTro.FMDesktop;
@@ -39,8 +40,14 @@ public class DesktopTests
     {
         Assert.Equal(2, FMDesktopCore.GetMonitorCount());
 
+        // The reader logs its log buffer once it opens: the message, then only zero bytes.
+        TextWriter stderr = Console.Error;
+        var log = new StringWriter();
+        Console.SetError(log);
         var screen0 = new FMDesktop(0, false, false);
         Texture2D frame = Capture(screen0);
+        Console.SetError(stderr);
+        Assert.Matches(@"LOG: 0 \| X screen 0 [^\0]+\0+\n", log.ToString());
         Assert.Equal((640, 480), (frame.width, frame.height));
         Assert.Equal((640, 480), (screen0.GetFrameWidth(), screen0.GetFrameHeight()));
         Assert.Equal(0, PixelsNotPainted(frame));

@@ -22,7 +22,7 @@ static inline void fm_log_set(fm_log_buffer *log, char *text, int size)
     log->text = text;
     log->size = size;
     if (text && size > 0)
-        text[0] = 0;
+        memset(text, 0, (size_t)size);
 }
 
 static inline void fm_log(fm_log_buffer *log, const char *format, ...)
