@@ -83,4 +83,23 @@ public class DesktopTests
         desktop.Close();
         Assert.Equal((0, 0), (desktop.GetFrameWidth(), desktop.GetFrameHeight()));
     }
+
+    [Fact]
+    public void CloseWhileStartingOrCapturingIsSafe()
+    {
+        var desktop = new FMDesktop(0, false, false);
+        // Close while initialisation waits, then while an async capture still runs.
+        desktop.RequestUpdate(false);
+        desktop.Close();
+        Thread.Sleep(100);
+        for (int attempt = 0; attempt < 5; attempt++)
+        {
+            Assert.Equal(640, Capture(desktop).width);
+            desktop.RequestUpdate(true);
+            desktop.Close();
+        }
+        Thread.Sleep(100);
+        Assert.Equal(640, Capture(desktop).width);
+        desktop.Close();
+    }
 }

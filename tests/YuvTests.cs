@@ -68,6 +68,9 @@ public class YuvTests
         RenderTexture received = null;
         decoder.Decode(new FMFrameData(), FMYUVLayout.Planar, texture => received = texture, false);
         Assert.Null(received);
+        // A frame without a YUV layout first: the next frames' texel format differs.
+        decoder.Decode(new FMFrameData { Width = 40, Height = 20, YUVData = new byte[40 * 20 * 4] }, FMYUVLayout.None, texture => received = texture, true);
+        Assert.NotNull(received);
 
         byte[] yuv = new byte[40 * 20 * 3];
         IntPtr pointer = FMCoreTools.ConvertToIntPtr(yuv);

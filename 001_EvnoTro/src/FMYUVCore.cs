@@ -61,7 +61,7 @@ namespace EvnoTro
             private int rt_index;
 
             /// <summary>
-            /// Counts frames that have been blitted but whose readback callback has not run yet. It
+            /// Counts frames whose readback has been requested but whose callback has not run yet. It
             /// is read and written through Interlocked because the async readback callbacks also
             /// change it.
             /// </summary>
@@ -81,15 +81,26 @@ namespace EvnoTro
             public FMYUVEncoder() { }
             ~FMYUVEncoder()
             {
-                Dispose();
+                Dispose(false);
             }
 
             public void Dispose()
+            {
+                Dispose(true);
+                GC.SuppressFinalize(this);
+            }
+
+            /// <summary>
+            /// Unity objects may be destroyed on the main thread only, so the finalizer
+            /// (disposing false) leaves them.
+            /// </summary>
+            private void Dispose(bool disposing)
             {
                 if (nativeArrayYUV.IsCreated)
                 {
                     nativeArrayYUV.Dispose();
                 }
+                if (!disposing) return;
 
                 for (int i = 0; i < rtArrayLength; i++)
                 {
@@ -100,6 +111,10 @@ namespace EvnoTro
                         rtArray[i] = null;
                     }
                 }
+                if (rt_rgb != null) { rt_rgb.Release(); UnityEngine.Object.Destroy(rt_rgb); rt_rgb = null; }
+                if (texture2D_yuv != null) { UnityEngine.Object.Destroy(texture2D_yuv); texture2D_yuv = null; }
+                if (MatRGBComposition != null) { UnityEngine.Object.Destroy(MatRGBComposition); MatRGBComposition = null; }
+                if (MatRGB2YUV != null) { UnityEngine.Object.Destroy(MatRGB2YUV); MatRGB2YUV = null; }
             }
             public void Close()
             {
@@ -291,6 +306,7 @@ namespace EvnoTro
                     if (rt_rgb != null)
                     {
                         rt_rgb.Release();
+                        UnityEngine.Object.Destroy(rt_rgb);
                         rt_rgb = null;
                     }
                     rt_rgb = new RenderTexture(inputWidth,
@@ -386,6 +402,7 @@ namespace EvnoTro
             /// </summary>
             private void RenderTextureToRawTextureData(RenderTexture inputRT, Action<byte[], int> callback, bool asyncGPUReadback)
             {
+                int frameIndex = renderTextureIndex;
                 try
                 {
                     if (asyncGPUReadback)
@@ -410,7 +427,7 @@ namespace EvnoTro
                                         nativeArrayYUV.Dispose();
                                     }
 
-                                    callback(rawTextureData, renderTextureIndex);//Final Image Frame Raw YUV Data
+                                    callback(rawTextureData, frameIndex);//Final Image Frame Raw YUV Data
                                 }
                                 else
                                 {
@@ -442,7 +459,7 @@ namespace EvnoTro
                             nativeArrayYUV.Dispose();
                         }
 
-                        callback(rawTextureData, renderTextureIndex);//Final Image Frame Raw YUV Data
+                        callback(rawTextureData, frameIndex);//Final Image Frame Raw YUV Data
                     }
                 }
                 catch (Exception e)
@@ -459,8 +476,8 @@ namespace EvnoTro
             //Pure MonoCallback For Unity
             public void Encode(Texture inputTexture, int inputWidth, int inputHeight, FMYUVLayout inputYUVLayout, FMChromaSubsampling inputChromaSubsampling, bool asyncGPUReadback, int inputIndex, Action<byte[], int> callback)
             {
-                // Stored before the busy check. The async callback reports the index that was
-                // current when it fires.
+                // Stored before the busy check. The callback reports the index of the frame that
+                // it reads back.
                 renderTextureIndex = inputIndex;
 
                 // All ring slots are still waiting on readback, so this frame is skipped.
@@ -492,8 +509,6 @@ namespace EvnoTro
                         Graphics.Blit(inputTexture, rt_rgb, MatRGBComposition);
                     }
 
-                    EncodingCountIncrease();
-
                     updateRenderTextureIndex();
 
                     // With no YUV layout, the composed RGB is copied into the slot without
@@ -509,7 +524,8 @@ namespace EvnoTro
                 }
 
                 // If inputTexture is null, nothing new is rendered and the current slot's previous
-                // contents are read back.
+                // contents are read back. Each readback counts as pending until it is done.
+                EncodingCountIncrease();
                 RenderTextureToRawTextureData(rtArray[rt_index], callback, asyncGPUReadback);
             }
 
@@ -537,8 +553,6 @@ namespace EvnoTro
                         Graphics.Blit(inputTexture, rt_rgb, MatRGBComposition);
                     }
 
-                    EncodingCountIncrease();
-
                     updateRenderTextureIndex();
 
                     if (inputYUVLayout != FMYUVLayout.None)
@@ -551,10 +565,13 @@ namespace EvnoTro
                     }
                 }
 
+                // The readback is done here, so it is pending only until it returns.
+                EncodingCountIncrease();
                 RenderTexture.active = rtArray[rt_index];
                 texture2D_yuv.ReadPixels(new Rect(0, 0, rtArray[rt_index].width, rtArray[rt_index].height), 0, 0);
                 texture2D_yuv.Apply();
                 RenderTexture.active = null;
+                EncodingCountDecrease();
 
                 nativeArrayYUV = texture2D_yuv.GetRawTextureData<byte>();
                 FMCoreTools.NativeArrayCopyTo(nativeArrayYUV, ref rawTextureData);
@@ -600,11 +617,24 @@ namespace EvnoTro
             public FMYUVDecoder() { }
             ~FMYUVDecoder()
             {
-                Dispose();
+                Dispose(false);
             }
 
             public void Dispose()
             {
+                Dispose(true);
+                GC.SuppressFinalize(this);
+            }
+
+            /// <summary>
+            /// Unity objects may be destroyed on the main thread only, so the finalizer
+            /// (disposing false) leaves them.
+            /// </summary>
+            private void Dispose(bool disposing)
+            {
+                if (!disposing) return;
+                if (rt_rgb != null) { rt_rgb.Release(); UnityEngine.Object.Destroy(rt_rgb); rt_rgb = null; }
+                if (texture2D_yuv != null) { UnityEngine.Object.Destroy(texture2D_yuv); texture2D_yuv = null; }
             }
             public void Close()
             {
@@ -682,9 +712,8 @@ namespace EvnoTro
                     tf = TextureFormat.RGBA32;
                 }
 
-                // Only a size change rebuilds this texture. A layout change alone keeps the
-                // earlier texel format.
-                if (texture2D_yuv == null || texture2D_yuv.width != inputWidth || texture2D_yuv.height != inputHeight)
+                // A size change or a change of texel format rebuilds this texture.
+                if (texture2D_yuv == null || texture2D_yuv.width != inputWidth || texture2D_yuv.height != inputHeight || texture2D_yuv.format != tf)
                 {
                     if (texture2D_yuv != null)
                     {

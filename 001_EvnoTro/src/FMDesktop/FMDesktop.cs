@@ -88,6 +88,8 @@ namespace EvnoTro.FMDesktop
                 // Waiting one tick lets the reader settle before its origin and scale are copied.
                 await FMCoreTools.AsyncTask.Delay(1);
                 await FMCoreTools.AsyncTask.Yield();
+                // Close, or a change of capture option, may have dropped the reader meanwhile.
+                if (reader == null) { initialising = false; return; }
                 frameOrigin = reader.Origin;
                 frameScaleFactor = reader.FrameScaleFactor;
                 reader.Capture(true);
@@ -160,14 +162,15 @@ namespace EvnoTro.FMDesktop
         private void callback_completed(FMFrameData inputFrame)
         {
             // Frames that arrive after Close or before initialisation finishes are disposed right
-            // away.
-            if (!initialised) { inputFrame.Dispose(); return; }
-            // Frames of 16 pixels or fewer on a side, or frames without data, are rejected.
+            // away. A disposed reader hands in null.
+            if (inputFrame == null || !initialised) { inputFrame?.Dispose(); return; }
+            // Frames of 16 pixels or fewer on a side, or frames without data, are disposed.
             if (inputFrame.FramePtr != IntPtr.Zero && inputFrame.Width > 16 && inputFrame.Height > 16)
             {
                 AppendQueueDesktopFrame.Enqueue(inputFrame);
                 NeedUpdate = true;
             }
+            else inputFrame.Dispose();
             // Only the newest frame is kept. Older ones are disposed so that capture bursts do not
             // pile up native memory.
             while (AppendQueueDesktopFrame.Count > 1) { if (AppendQueueDesktopFrame.TryDequeue(out FMFrameData _DiposeFrame)) { _DiposeFrame.Dispose(); } }
@@ -220,6 +223,7 @@ namespace EvnoTro.FMDesktop
                             // Otherwise the existing wrapper is pointed at the new handle.
                             if (textureFrameArray[textureFrameID_current] == null || textureFrameArray[textureFrameID_current].width != rawFrame.Width || textureFrameArray[textureFrameID_current].height != rawFrame.Height)
                             {
+                                if (textureFrameArray[textureFrameID_current] != null) UnityEngine.Object.DestroyImmediate(textureFrameArray[textureFrameID_current]);
                                 textureFrameArray[textureFrameID_current] = Texture2D.CreateExternalTexture(rawFrame.Width, rawFrame.Height, TextureFormat.BGRA32, false, false, rawFrame.FramePtr);
                             }
                             else

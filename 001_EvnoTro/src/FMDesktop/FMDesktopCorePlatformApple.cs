@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using UnityEngine;
@@ -130,11 +131,17 @@ namespace EvnoTro.FMDesktop
 
             IntPtr reader = IntPtr.Zero;
 
+            /// <summary>
+            /// Synchronized with CaptureFrameTask, so a running capture ends before the native
+            /// reader and its frame buffer are released.
+            /// </summary>
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public override void Dispose()
             {
                 // Guards against a second Dispose closing the native handle twice.
                 if (disposed) return;
                 disposed = true;
+                Ready = false;
 
                 try
                 {
@@ -186,6 +193,7 @@ namespace EvnoTro.FMDesktop
                 this.SupportNativeTexture = inputSupportNativeTexture;
 
                 InitAsyncTokenSource();
+                disposed = false;
 
                 bool ret = false;
 
@@ -199,6 +207,8 @@ namespace EvnoTro.FMDesktop
                     DisplayIndex = 0;
                 }
 
+                // A second Open releases the reader of the first.
+                if (reader != IntPtr.Zero) fmdesktopmac_reader_close(reader);
                 reader = fmdesktopmac_reader_create(DisplayIndex, ShowCursor ? 1 : 0, SupportHiDPI ? 1 : 0, SupportNativeTexture ? 1 : 0);
 
 
@@ -271,6 +281,7 @@ namespace EvnoTro.FMDesktop
                 }
             }
 
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public void CaptureFrameTask()
             {
 
@@ -278,6 +289,8 @@ namespace EvnoTro.FMDesktop
 
                 try
                 {
+                    // A capture that starts after Dispose delivers an empty frame.
+                    cancellationTokenSource_global.Token.ThrowIfCancellationRequested();
 
                     if (SupportNativeTexture)
                     {

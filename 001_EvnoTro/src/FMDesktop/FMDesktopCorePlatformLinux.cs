@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using UnityEngine;
@@ -118,11 +119,17 @@ namespace EvnoTro.FMDesktop
 
             IntPtr reader = IntPtr.Zero;
 
+            /// <summary>
+            /// Synchronized with CaptureFrameTask, so a running capture ends before the native
+            /// reader and its frame buffer are released.
+            /// </summary>
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public override void Dispose()
             {
                 // Guards against a second Dispose closing the native handle twice.
                 if (disposed) return;
                 disposed = true;
+                Ready = false;
 
                 try
                 {
@@ -171,6 +178,7 @@ namespace EvnoTro.FMDesktop
                 this.SupportNativeTexture = inputSupportNativeTexture;
 
                 InitAsyncTokenSource();
+                disposed = false;
 
                 bool ret = false;
 
@@ -182,6 +190,8 @@ namespace EvnoTro.FMDesktop
                     DisplayIndex = 0;
                 }
 
+                // A second Open releases the reader of the first.
+                if (reader != IntPtr.Zero) fmdesktopx11_reader_close(reader);
                 reader = fmdesktopx11_reader_create(DisplayIndex, ShowCursor ? 1 : 0);
 
 
@@ -249,6 +259,7 @@ namespace EvnoTro.FMDesktop
                 }
             }
 
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public void CaptureFrameTask()
             {
 
@@ -256,6 +267,8 @@ namespace EvnoTro.FMDesktop
 
                 try
                 {
+                    // A capture that starts after Dispose delivers an empty frame.
+                    cancellationTokenSource_global.Token.ThrowIfCancellationRequested();
 
                     {
                         {
