@@ -6,6 +6,8 @@ public class CodecListTests
     [Fact]
     public void AllCodecsSetTheNativeFlags()
     {
+        // The sync getter first starts the request that the async one waits for and analyzes.
+        FMMediaCore.GetAllMFCodecs();
         string codecs = FMMediaCore.GetAllMFCodecsAsync().Result;
         Assert.Contains("VP8", codecs);
         Assert.True(FMMediaCore.GetNativeEncoder_VP8() && FMMediaCore.GetNativeEncoder_VP9() && FMMediaCore.GetNativeEncoder_AV1());

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using EvnoTro.FMMedia;
 using UnityEngine;
 using Xunit;
@@ -20,6 +21,28 @@ public class JpegTests
 
         texture.Apply(false, true);
         Assert.Throws<InvalidOperationException>(() => texture.FMEncodeToJPEG(false));
+
+        // RGB24 is read as 3 bytes a pixel: solid red keeps red's luma everywhere.
+        var red = new Texture2D(40, 24, TextureFormat.RGB24, false);
+        var rgb = new byte[40 * 24 * 3];
+        for (int i = 0; i < rgb.Length; i += 3) rgb[i] = 255;
+        red.LoadRawTextureData(rgb);
+        var (_, _, decoder, decoded) = Open();
+        decoder.Decode(red.FMEncodeToJPEG(false, 90), false);
+        FMFrameData frame = decoded.Next();
+        Assert.InRange(Frames.LumaError(frame, Enumerable.Repeat((byte)76, 40 * 24).ToArray()), 0, 2);
+
+        // A small noisy texture makes a JPEG larger than its raw bytes.
+        var noisy = new Texture2D(16, 16, TextureFormat.RGBA32, false);
+        noisy.LoadRawTextureData(Noise(16 * 16 * 4));
+        Assert.True(FMJPEGCore.TryGetJPEGSize(noisy.FMEncodeToJPEG(false, 100), out width, out height));
+    }
+
+    static byte[] Noise(int length)
+    {
+        var bytes = new byte[length];
+        new Random(1).NextBytes(bytes);
+        return bytes;
     }
 
     static (FMJPEGCore.FMJPEGEncoder, Callbacks<byte[]>, FMJPEGCore.FMJPEGDecoder, Callbacks<FMFrameData>) Open()
@@ -55,6 +78,20 @@ public class JpegTests
         Assert.Equal(FMYUVLayout.Planar, frame.YUVLayout);
         Assert.InRange(Frames.LumaError(frame, yuv), 0, 3);
 
+        encoder.Dispose();
+        decoder.Dispose();
+    }
+
+    [Fact]
+    public void SmallNoisyFrameAtFullQualityEncodes()
+    {
+        var (encoder, encoded, decoder, decoded) = Open();
+        byte[] yuv = Noise(16 * 16 * 3);
+        encoder.Encode(yuv, 16, 16, 100, FMChromaSubsampling.Subsampling444, FMMediaCompressionMode.OptimizeForLatency, false);
+        byte[] jpeg = encoded.Next();
+        Assert.True(jpeg.Length > yuv.Length);
+        decoder.Decode(jpeg, false);
+        Assert.InRange(Frames.LumaError(decoded.Next(), yuv), 0, 3);
         encoder.Dispose();
         decoder.Dispose();
     }

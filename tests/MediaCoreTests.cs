@@ -67,6 +67,10 @@ public class MediaCoreTests
 
         Assert.Equal(FMMediaNalUnitType.PPS, GetNalUnitTypesFromAnnexB(AnnexB, 8, out int offset, out int length));
         Assert.Equal((12, 4), (offset, length));
+
+        // A 3-byte start code.
+        Assert.Equal(FMMediaNalUnitType.SPS, GetFMMediaNalUnitTypeSPS(new byte[] { 0, 0, 1, 0x67, 0x42, 0x00, 0x1E }, 0, out sps));
+        Assert.Equal(new byte[] { 0x67, 0x42, 0x00, 0x1E }, sps);
     }
 
     [Fact]

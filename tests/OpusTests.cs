@@ -79,6 +79,16 @@ public class OpusTests
         Assert.Equal(tone.Length, all.Length);
         Assert.InRange(ShareAt440(all, 16000, 1, 16), 0.8, 1.01);
 
+        // Frames that fail to encode (7 samples is no Opus frame) are left out of a combined packet.
+        encoder.Encode(tone[..(7 * 2 * 3)], 3, 16, true, asyncMode);
+        Assert.Empty(encoded.Next(() => encoder.Encoding));
+
+        // A closed encoder opens again and encodes.
+        encoder.Close();
+        Assert.True(encoder.Open(16000, 1, FMOPUSCore.StreamMode.Audio, FMOPUSCore.GetMaxPacketSize(), encoded.Add, 1));
+        encoder.Encode(tone, frames, 16, true, asyncMode);
+        Assert.Equal(frames, FMOPUSCore.DecodeMultipleByteArrays(encoded.Next(() => encoder.Encoding)).Count);
+
         encoder.Dispose();
         decoder.Dispose();
     }

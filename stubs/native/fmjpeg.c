@@ -4,6 +4,7 @@
  * switch for optimised Huffman tables, so enableOptimize is accepted and has no effect.
  */
 #include <stdlib.h>
+#include <malloc.h>
 #include <turbojpeg.h>
 #include "fmmedia.h"
 
@@ -13,11 +14,12 @@ typedef struct
     int width, height, subsample;
 } fmjpeg;
 
-/* Copies a JPEG made by TurboJPEG into the caller's buffer when it fits, and frees it. */
-static size_t fmjpeg_take(int failed, unsigned char *jpeg, unsigned long jpegSize, unsigned char *out, size_t capacity)
+/* Copies a JPEG made by TurboJPEG into the caller's buffer when it fits, and frees it. The call
+ * has no size for out: it holds what the caller allocated (Marshal.AllocHGlobal, so malloc). */
+static size_t fmjpeg_take(int failed, unsigned char *jpeg, unsigned long jpegSize, unsigned char *out)
 {
     size_t written = 0;
-    if (!failed && jpegSize <= capacity)
+    if (!failed && jpegSize <= malloc_usable_size(out))
     {
         memcpy(out, jpeg, jpegSize);
         written = jpegSize;
@@ -30,7 +32,6 @@ static size_t fmjpeg_take(int failed, unsigned char *jpeg, unsigned long jpegSiz
 size_t fmjpeg_encode(const unsigned char *rgb, int width, int height, int pixelFormat, int quality, int subsamp, int enableOptimize, unsigned char *out)
 {
     static const int formats[] = { TJPF_RGBA, TJPF_RGB, TJPF_GRAY };
-    static const int pixelBytes[] = { 4, 3, 1 };
     if (pixelFormat < 0 || pixelFormat > 2)
         return 0;
     if (pixelFormat == 2)
@@ -42,7 +43,7 @@ size_t fmjpeg_encode(const unsigned char *rgb, int width, int height, int pixelF
     unsigned long jpegSize = 0;
     int failed = tjCompress2(tj, rgb, width, 0, height, formats[pixelFormat], &jpeg, &jpegSize, subsamp, quality, TJFLAG_BOTTOMUP);
     tjDestroy(tj);
-    return fmjpeg_take(failed, jpeg, jpegSize, out, (size_t)width * height * pixelBytes[pixelFormat]);
+    return fmjpeg_take(failed, jpeg, jpegSize, out);
 }
 
 void *fmjpeg_encoder_create(void) { return calloc(1, sizeof(fmjpeg)); }
@@ -64,7 +65,7 @@ void fmjpeg_encoder_close(fmjpeg *encoder)
     free(encoder);
 }
 
-/* Planar YUV (rows tightly packed) to JPEG; out holds as many bytes as the YUV input. */
+/* Planar YUV (rows tightly packed) to JPEG. */
 size_t fmjpeg_encoder_encode(fmjpeg *encoder, const unsigned char *yuv, int width, int height, int quality, int subsamp, int enableOptimize, unsigned char *out)
 {
     long yuvSize = fm_planar_size(width, height, subsamp);
@@ -73,7 +74,7 @@ size_t fmjpeg_encoder_encode(fmjpeg *encoder, const unsigned char *yuv, int widt
     unsigned char *jpeg = NULL;
     unsigned long jpegSize = 0;
     int failed = tjCompressFromYUV(encoder->tj, yuv, width, 1, height, subsamp, &jpeg, &jpegSize, quality, 0);
-    return fmjpeg_take(failed, jpeg, jpegSize, out, (size_t)yuvSize);
+    return fmjpeg_take(failed, jpeg, jpegSize, out);
 }
 
 void *fmjpeg_decoder_create(void) { return calloc(1, sizeof(fmjpeg)); }

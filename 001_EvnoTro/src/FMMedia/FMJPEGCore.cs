@@ -133,20 +133,24 @@ namespace EvnoTro.FMMedia
             // Bytes per pixel, e.g. 256x256 RGBA32 gives 262144 / 65536 = 4. It is computed but
             // not used below.
             int imagePixels = rgbData.Length / (texture.width * texture.height);
-            // Any format other than R8 or Alpha8 is sent as RGBA32, so the raw bytes must really
-            // be 4 per pixel.
+            // RGB24 is sent as 3 bytes per pixel, and any format other than R8 or Alpha8 as
+            // RGBA32, so the raw bytes of those must really be 4 per pixel.
             FMPixelFormat pixelFormat = FMPixelFormat.FMPixelFormat_RGBA32;
             if (texture.format == TextureFormat.RGBA32)
             {
                 pixelFormat = FMPixelFormat.FMPixelFormat_RGBA32;
+            }
+            if (texture.format == TextureFormat.RGB24)
+            {
+                pixelFormat = FMPixelFormat.FMPixelFormat_RGB24;
             }
             if (texture.format == TextureFormat.R8 || texture.format == TextureFormat.Alpha8)
             {
                 pixelFormat = FMPixelFormat.FMPixelFormat_GRAY8;
             }
             IntPtr rgbPtr = FMCoreTools.ConvertToIntPtr(rgbData);
-            // Allocate memory for the JPEG output
-            IntPtr jpegBuffer = FMCoreTools.FMMarshal.AllocHGlobal((int)imageSize);
+            // Allocate memory for the JPEG output, which can be larger than the raw image
+            IntPtr jpegBuffer = FMCoreTools.FMMarshal.AllocHGlobal(Math.Max(imageSize, GetJPEGBufferSize(texture.width, texture.height)));
             // The caller's flag is overridden here, so the software path below always runs.
             tryHardwareAcceleration = false;
             nuint outputSize = (nuint)0;
@@ -166,6 +170,14 @@ namespace EvnoTro.FMMedia
             FMCoreTools.FMMarshal.FreeHGlobal(jpegBuffer);
 
             return outputBuffer;
+        }
+        /// <summary>
+        /// The most bytes a JPEG of the image can take at any quality and subsampling (as
+        /// TurboJPEG's tjBufSize for 4:4:4, with each side padded to 16).
+        /// </summary>
+        internal static int GetJPEGBufferSize(int width, int height)
+        {
+            return ((width + 15) & ~15) * ((height + 15) & ~15) * 6 + 2048;
         }
         /// <summary>
         /// Reads width and height from the first SOF0 or SOF2 header without decoding; other SOF

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using UnityEngine;
@@ -59,8 +60,10 @@ namespace EvnoTro.FMMedia
 
             /// <summary>
             /// Sets disposed before freeing, so a late worker callback sees it and reports null
-            /// instead of a result.
+            /// instead of a result. Synchronized with the encode task, so a running encode ends
+            /// before the handle and buffers are released.
             /// </summary>
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public override void Dispose()
             {
                 if (disposed) return;
@@ -95,16 +98,18 @@ namespace EvnoTro.FMMedia
                     {
                         success = true;
                     }
-                    // On failure the handle is closed but not cleared, and Ready stays false.
+                    // On failure the handle is closed and cleared, and Ready stays false.
                     if (result != 0)
                     {
                         FMJPEGCorePlatformCommon.fmjpeg_encoder_close(tjHandle);
+                        tjHandle = IntPtr.Zero;
                     }
                     Debug.Log("FMLOG: JPEG Encoder Open result: " + result);
                 }
                 catch
                 {
                     FMJPEGCorePlatformCommon.fmjpeg_encoder_close(tjHandle);
+                    tjHandle = IntPtr.Zero;
                 }
                 Ready = success;
                 return success;
@@ -155,11 +160,14 @@ namespace EvnoTro.FMMedia
                     }
                 }
             }
+            [MethodImpl(MethodImplOptions.Synchronized)]
             private void EncodeYUVToJPEGTask(FMFrameData inputFrame)
             {
-                // Sizes both buffers to the raw input length, so the JPEG output is bounded by the
-                // input size.
-                GlobalPointerAllocation(inputFrame.YUVData.Length);
+                // An encode that starts after Dispose gives null.
+                if (disposed) { Encoding = false; Callback(null); return; }
+                // Sizes both buffers to the raw input length or the largest JPEG of the frame,
+                // whichever is more.
+                GlobalPointerAllocation(Math.Max(inputFrame.YUVData.Length, FMJPEGCore.GetJPEGBufferSize(inputFrame.Width, inputFrame.Height)));
                 byte[] jpegBuffer = null;
                 try
                 {
@@ -208,6 +216,11 @@ namespace EvnoTro.FMMedia
                     }
                 }
             }
+            /// <summary>
+            /// Synchronized with DecodeJPEGToYUV, so a running decode ends before the handle and
+            /// buffers are released.
+            /// </summary>
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public override void Dispose()
             {
                 if (disposed) return;
@@ -245,12 +258,14 @@ namespace EvnoTro.FMMedia
                     if (result != 0)
                     {
                         FMJPEGCorePlatformCommon.fmjpeg_decoder_close(tjHandle);
+                        tjHandle = IntPtr.Zero;
                     }
                     Debug.Log("FMLOG: JPEG Decoder Open result: " + result);
                 }
                 catch
                 {
                     FMJPEGCorePlatformCommon.fmjpeg_decoder_close(tjHandle);
+                    tjHandle = IntPtr.Zero;
                 }
                 Ready = success;
                 return success;
@@ -295,8 +310,11 @@ namespace EvnoTro.FMMedia
                 }
                 await FMCoreTools.AsyncTask.Yield();
             }
+            [MethodImpl(MethodImplOptions.Synchronized)]
             private FMFrameData DecodeJPEGToYUV(byte[] inputJPEG)
             {
+                // A decode that starts after Dispose gives an empty frame.
+                if (stoppedOrCancelled()) return new FMFrameData();
                 int width, height;
                 // If the header can't be parsed, the previous frame's Width and Height are reused
                 // for sizing.

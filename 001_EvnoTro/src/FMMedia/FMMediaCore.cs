@@ -275,7 +275,7 @@ namespace EvnoTro.FMMedia
                 if (length > 0)
                 {
                     sps = new byte[length];
-                    Buffer.BlockCopy(data, inOffset + 4, sps, 0, length);
+                    Buffer.BlockCopy(data, offset, sps, 0, length);
                 }
             }
             return result;
@@ -295,7 +295,7 @@ namespace EvnoTro.FMMedia
                 if (length > 0)
                 {
                     pps = new byte[length];
-                    Buffer.BlockCopy(data, inOffset + 4, pps, 0, length);
+                    Buffer.BlockCopy(data, offset, pps, 0, length);
                 }
             }
             return result;
@@ -345,6 +345,12 @@ namespace EvnoTro.FMMedia
                     data[offset + 2] == 0x00 && data[offset + 3] == 0x01)
                 {
                     offset += startCodeLength;
+                    break;
+                }
+                // A 3-byte start code (0x000001) is found as well.
+                if (data[offset] == 0x00 && data[offset + 1] == 0x00 && data[offset + 2] == 0x01)
+                {
+                    offset += 3;
                     break;
                 }
                 offset++;
@@ -471,16 +477,20 @@ namespace EvnoTro.FMMedia
                 MF_RequestingCodecs = true;
                 _ = Task.Run(() =>
                 {
-                    int bufferSize = 1024 * 8;
-                    IntPtr outputPtr = FMCoreTools.FMMarshal.AllocHGlobal(bufferSize);
-                    fmcoretoolsmf_getAllCodecs(outputPtr, (UIntPtr)(ulong)bufferSize);
+                    // The request ends even when the native query throws.
+                    try
+                    {
+                        int bufferSize = 1024 * 8;
+                        IntPtr outputPtr = FMCoreTools.FMMarshal.AllocHGlobal(bufferSize);
+                        fmcoretoolsmf_getAllCodecs(outputPtr, (UIntPtr)(ulong)bufferSize);
 
-                    byte[] buffer = FMCoreTools.ConvertToByteArray(outputPtr, bufferSize);
-                    string codecs = Encoding.UTF8.GetString(buffer);
+                        byte[] buffer = FMCoreTools.ConvertToByteArray(outputPtr, bufferSize);
+                        string codecs = GetNativeText(buffer);
 
-                    FMCoreTools.FMMarshal.FreeHGlobal(outputPtr);
-                    MF_Codecs = codecs;
-                    MF_RequestingCodecs = false;
+                        FMCoreTools.FMMarshal.FreeHGlobal(outputPtr);
+                        MF_Codecs = codecs;
+                    }
+                    finally { MF_RequestingCodecs = false; }
                 });
             }
             return MF_Codecs;
@@ -493,67 +503,79 @@ namespace EvnoTro.FMMedia
                 MF_RequestingCodecs = true;
                 _ = Task.Run(() =>
                 {
-                    int bufferSize = 1024 * 8;
-                    IntPtr outputPtr = FMCoreTools.FMMarshal.AllocHGlobal(bufferSize);
-                    fmcoretoolsmf_getAllCodecs(outputPtr, (UIntPtr)(ulong)bufferSize);
-
-                    byte[] buffer = FMCoreTools.ConvertToByteArray(outputPtr, bufferSize);
-                    string codecs = Encoding.UTF8.GetString(buffer);
-
-                    FMCoreTools.FMMarshal.FreeHGlobal(outputPtr);
-                    MF_Codecs = codecs;
-                    MF_RequestingCodecs = false;
-                });
-                while (MF_RequestingCodecs == true)
-                {
-                    await FMCoreTools.AsyncTask.Delay(1);
-                }
-                // analyze
-                var lines = MF_Codecs.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-                foreach (var line in lines)
-                {
-                    string input = line.ToLowerInvariant();
-                    if (input.Contains("video encoder"))
+                    // The request ends even when the native query throws.
+                    try
                     {
-                        if (input.Contains("vp8") || input.Contains("vp80"))
-                        {
-                            FMNMedia_NativeEncoder_VP8 = true;
-                        }
-                        if (input.Contains("vp9") || input.Contains("vp90"))
-                        {
-                            FMNMedia_NativeEncoder_VP9 = true;
-                        }
-                        if (input.Contains("av1") || input.Contains("aom"))
-                        {
-                            FMNMedia_NativeEncoder_AV1 = true;
-                        }
-                        if (input.Contains("avc") || input.Contains("h264"))
-                        {
-                            FMNMedia_NativeEncoder_AVC = true;
-                        }
+                        int bufferSize = 1024 * 8;
+                        IntPtr outputPtr = FMCoreTools.FMMarshal.AllocHGlobal(bufferSize);
+                        fmcoretoolsmf_getAllCodecs(outputPtr, (UIntPtr)(ulong)bufferSize);
+
+                        byte[] buffer = FMCoreTools.ConvertToByteArray(outputPtr, bufferSize);
+                        string codecs = GetNativeText(buffer);
+
+                        FMCoreTools.FMMarshal.FreeHGlobal(outputPtr);
+                        MF_Codecs = codecs;
                     }
-                    if (input.Contains("video decoder"))
+                    finally { MF_RequestingCodecs = false; }
+                });
+            }
+            // A request that the sync getter started, or that ended earlier, is analyzed too.
+            while (MF_RequestingCodecs == true)
+            {
+                await FMCoreTools.AsyncTask.Delay(1);
+            }
+            // analyze
+            var lines = MF_Codecs.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            foreach (var line in lines)
+            {
+                string input = line.ToLowerInvariant();
+                if (input.Contains("video encoder"))
+                {
+                    if (input.Contains("vp8") || input.Contains("vp80"))
                     {
-                        if (input.Contains("vp8") || input.Contains("vp80"))
-                        {
-                            FMNMedia_NativeDecoder_VP8 = true;
-                        }
-                        if (input.Contains("vp9") || input.Contains("vp90"))
-                        {
-                            FMNMedia_NativeDecoder_VP9 = true;
-                        }
-                        if (input.Contains("av1") || input.Contains("aom"))
-                        {
-                            FMNMedia_NativeDecoder_AV1 = true;
-                        }
-                        if (input.Contains("avc") || input.Contains("h264"))
-                        {
-                            FMNMedia_NativeDecoder_AVC = true;
-                        }
+                        FMNMedia_NativeEncoder_VP8 = true;
+                    }
+                    if (input.Contains("vp9") || input.Contains("vp90"))
+                    {
+                        FMNMedia_NativeEncoder_VP9 = true;
+                    }
+                    if (input.Contains("av1") || input.Contains("aom"))
+                    {
+                        FMNMedia_NativeEncoder_AV1 = true;
+                    }
+                    if (input.Contains("avc") || input.Contains("h264"))
+                    {
+                        FMNMedia_NativeEncoder_AVC = true;
+                    }
+                }
+                if (input.Contains("video decoder"))
+                {
+                    if (input.Contains("vp8") || input.Contains("vp80"))
+                    {
+                        FMNMedia_NativeDecoder_VP8 = true;
+                    }
+                    if (input.Contains("vp9") || input.Contains("vp90"))
+                    {
+                        FMNMedia_NativeDecoder_VP9 = true;
+                    }
+                    if (input.Contains("av1") || input.Contains("aom"))
+                    {
+                        FMNMedia_NativeDecoder_AV1 = true;
+                    }
+                    if (input.Contains("avc") || input.Contains("h264"))
+                    {
+                        FMNMedia_NativeDecoder_AVC = true;
                     }
                 }
             }
             return MF_Codecs;
+        }
+
+        // The native text ends at its terminator; the bytes after it are not text.
+        static string GetNativeText(byte[] buffer)
+        {
+            int end = Array.IndexOf(buffer, (byte)0);
+            return Encoding.UTF8.GetString(buffer, 0, end < 0 ? buffer.Length : end);
         }
 
         // Sync Function
@@ -564,7 +586,7 @@ namespace EvnoTro.FMMedia
             fmcoretoolsmf_getCodecs((int)mftCategory, mftFlag, outputPtr);
 
             byte[] buffer = FMCoreTools.ConvertToByteArray(outputPtr, bufferSize);
-            string result = Encoding.UTF8.GetString(buffer);
+            string result = GetNativeText(buffer);
 
             Marshal.Copy(new byte[bufferSize], 0, outputPtr, bufferSize); // optional: clear old data
             Marshal.WriteByte(outputPtr, bufferSize - 1, 0); // ensure null terminator
@@ -663,6 +685,7 @@ namespace EvnoTro.FMMedia
                             }
                             codecList.Append("\n");
                         }
+                        codecInfo.Dispose();
                     }
                 }
             }

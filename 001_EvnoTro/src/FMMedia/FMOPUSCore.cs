@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Serialization;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace EvnoTro.FMMedia
@@ -366,6 +367,11 @@ namespace EvnoTro.FMMedia
         public class FMOPUSEncoder : FMOPUSCore.FMOPUSEncoder
         {
             private nint encoder = IntPtr.Zero;
+            /// <summary>
+            /// Synchronized with EncodeFrame, so a frame being encoded is finished before the
+            /// native encoder and its buffers are released.
+            /// </summary>
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public override void Dispose()
             {
                 if (disposed) return;
@@ -405,6 +411,10 @@ namespace EvnoTro.FMMedia
                     throw new ArgumentOutOfRangeException("inputChannels");
                 }
 
+                // A closed encoder opens again: its callbacks and its finalizer come back, and a
+                // second Open releases the native encoder of the first.
+                if (disposed) { disposed = false; GC.ReRegisterForFinalize(this); }
+                if (encoder != IntPtr.Zero) fmopus_encoder_close(encoder);
                 encoder = fmopus_encoder_create();
                 if (fmopus_encoder_open(encoder, InputSamplingRate, InputChannels, (int)InputStreamMode, MaxPacketSize) == 0)
                     result = true;
@@ -457,7 +467,8 @@ namespace EvnoTro.FMMedia
                     {
                         Buffer.BlockCopy(inputPcmSamples, i * chunkSize, currentChunk, 0, currentChunk.Length);
                         byte[] opus = EncodeFrame(currentChunk, pcmBitDepth);
-                        listArrayToCombine.Add(opus);
+                        // A frame that failed to encode is left out of the combined packet.
+                        if (opus != null) listArrayToCombine.Add(opus);
                     }
                     Callback(FMOPUSCore.EncodeMultipleByteArrays(listArrayToCombine));
                 }
@@ -473,8 +484,12 @@ namespace EvnoTro.FMMedia
                 Encoding = false;
             }
 
+            [MethodImpl(MethodImplOptions.Synchronized)]
             private byte[] EncodeFrame(byte[] inputPcmSamples, int pcmBitDepth = 16)
             {
+                if (disposed)
+                    return null;
+
                 int sampleSize = pcmBitDepth / 8;
                 int frameCount = inputPcmSamples.Length / InputChannels / sampleSize;
 
@@ -498,6 +513,11 @@ namespace EvnoTro.FMMedia
         {
             private nint decoder = IntPtr.Zero;
 
+            /// <summary>
+            /// Synchronized with DecodeFrame, so a frame being decoded is finished before the
+            /// native decoder and its buffers are released.
+            /// </summary>
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public override void Dispose()
             {
                 if (disposed) return;
@@ -527,6 +547,8 @@ namespace EvnoTro.FMMedia
                 if (disposed == false) Close();
 
                 disposed = false;
+                // Close suppressed the finalizer of this object, which now holds a new decoder.
+                GC.ReRegisterForFinalize(this);
 
                 bool result = false;
                 if (InputSamplingRate != 8000 && InputSamplingRate != 12000 && InputSamplingRate != 16000 && InputSamplingRate != 24000 && InputSamplingRate != 48000)
@@ -605,6 +627,7 @@ namespace EvnoTro.FMMedia
                 Decoding = false;
                 Callback(pcm);
             }
+            [MethodImpl(MethodImplOptions.Synchronized)]
             private byte[] DecodeFrame(byte[] inputOpusData, int inputFrameSize, int pcmBitDepth = 16)
             {
                 if (disposed)
