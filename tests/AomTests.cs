@@ -56,5 +56,21 @@ public class AomTests
         encoder.Dispose();
         encoder.Encode(Frames.Gradient(64, 48, FMChromaSubsampling.Subsampling420), false);
         Assert.Null(encoded.Next());
+
+        // Disposed while an async encode and decode run: each calls back once.
+        for (int attempt = 0; attempt < 5; attempt++)
+        {
+            encoder = CreateFMAOMEncoder();
+            decoder = CreateFMAOMDecoder();
+            Assert.True(encoder.Open(640, 480, 30, 1000000, FMChromaSubsampling.Subsampling420, 30, 8, 1, 1, encoded.Add, 1));
+            Assert.True(decoder.Open(640, 480, 1, decoded.Add, 1));
+            encoder.Encode(Frames.Gradient(640, 480, FMChromaSubsampling.Subsampling420), false);
+            decoder.Decode(encoded.Next(() => encoder.Encoding), true);
+            encoder.Encode(Frames.Gradient(640, 480, FMChromaSubsampling.Subsampling420, 1), true);
+            encoder.Dispose();
+            decoder.Dispose();
+            encoded.Next();
+            decoded.Next();
+        }
     }
 }

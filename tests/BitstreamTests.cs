@@ -37,6 +37,19 @@ public class BitstreamTests
         Assert.False(FMVPXCore.IsVP8Keyframe(key[..9], out _, out _));
     }
 
+    [Fact]
+    public void Vp9KeyframeHeaderGivesItsSizeAfterTheColourConfig()
+    {
+        // Profile 0, key frame, shown; sync code; colour space 1, range 0; 63 and 47 in 16 bits.
+        byte[] key = { 0x82, 0x49, 0x83, 0x42, 0x20, 0x03, 0xF0, 0x02, 0xF0, 0x00 };
+        Assert.True(FMVPXCore.IsVP9Keyframe(key, out int width, out int height));
+        Assert.Equal((64, 48), (width, height));
+
+        byte[] inter = (byte[])key.Clone();
+        inter[0] |= 0x04; // frame_type 1
+        Assert.False(FMVPXCore.IsVP9Keyframe(inter, out _, out _));
+    }
+
     // Temporal delimiter, sequence header, then a frame OBU whose first byte is 0x10: a shown
     // key frame (show_existing_frame 0, frame type 0, show_frame 1).
     static readonly byte[] KeyTemporalUnit = { 0x12, 0x00, 0x0A, 0x03, 0xAA, 0xBB, 0xCC, 0x32, 0x05, 0x10, 0x00, 0x00, 0x00, 0x00 };

@@ -32,7 +32,7 @@ public class VpxTests
             byte[] frame = encoded.Next(() => encoder.Encoding);
             Assert.Equal(new byte[] { 64, 0, 48, 0 }, frame[^4..]);
             Assert.Equal(index % 4 == 0, IsKeyframe(version, frame, out int width, out int height));
-            if (version == FMMediaVPXVersion.VP8 && index == 0) Assert.Equal((64, 48), (width, height));
+            if (index == 0) Assert.Equal((64, 48), (width, height));
 
             decoder.Decode(frame, asyncMode);
             FMFrameData picture = decoded.Next(() => decoder.Decoding);
@@ -65,5 +65,21 @@ public class VpxTests
         encoder.Dispose();
         encoder.Encode(Frames.Gradient(64, 48, FMChromaSubsampling.Subsampling420), false);
         Assert.Null(encoded.Next());
+
+        // Disposed while an async encode and decode run: each calls back once.
+        for (int attempt = 0; attempt < 5; attempt++)
+        {
+            encoder = FMVPXCore.CreateFMVPXEncoder(FMMediaVPXVersion.VP9);
+            decoder = FMVPXCore.CreateFMVPXDecoder();
+            Assert.True(encoder.Open(640, 480, 30, 1000000, FMChromaSubsampling.Subsampling420, 30, 8, 1, 1, FMMediaVPXVersion.VP9, encoded.Add, 1));
+            Assert.True(decoder.Open(640, 480, 1, FMMediaVPXVersion.VP9, decoded.Add, 1));
+            encoder.Encode(Frames.Gradient(640, 480, FMChromaSubsampling.Subsampling420), false);
+            decoder.Decode(encoded.Next(() => encoder.Encoding), true);
+            encoder.Encode(Frames.Gradient(640, 480, FMChromaSubsampling.Subsampling420, 1), true);
+            encoder.Dispose();
+            decoder.Dispose();
+            encoded.Next();
+            decoded.Next();
+        }
     }
 }

@@ -638,10 +638,10 @@ namespace EvnoTro.FMMedia
             public void Callback(FMFrameData frameData)
             {
                 // After disposal the incoming frame is released, and an empty FMFrameData is sent
-                // so the listener still gets a reply.
+                // so the listener still gets a reply. A decode cut short by Dispose hands in null.
                 if (disposed)
                 {
-                    frameData.Dispose();
+                    frameData?.Dispose();
                     CallbackAction(new FMFrameData());
                     return;
                 }

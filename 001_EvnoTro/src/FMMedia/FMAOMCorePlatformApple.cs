@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -101,6 +102,7 @@ namespace EvnoTro.FMMedia
 
             IntPtr encoder = IntPtr.Zero;
 
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public override void Dispose()
             {
                 // Dispose can be called more than once, also through Close. The flag makes later
@@ -228,8 +230,12 @@ namespace EvnoTro.FMMedia
                 }
             }
 
+            // Synchronized with Dispose, so the encoder and its buffers stay until the frame is done.
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public void EncodeYUVToFrameTask(FMFrameData inputYUV)
             {
+                // A frame that reaches the task after Dispose is not encoded.
+                if (disposed) { Encoding = false; Callback(null); return; }
                 // The shared native buffers are sized from the incoming YUV length before the data
                 // is copied in.
                 GlobalPointerAllocation(inputYUV.YUVData.Length);
@@ -243,7 +249,7 @@ namespace EvnoTro.FMMedia
                     // their count. The UIntPtr result is narrowed to int.
                     int _encodedSize = (int)fmaomapplenative_encoder_encode(encoder, global_yuvPtr, Width, Height, inputYUV.Timestamp, global_framePtr);
 
-                    if (IncludeFMSuffix)
+                    if (IncludeFMSuffix && _encodedSize > 0)
                     {
                         // With the suffix on, the copy below takes 4 bytes past the encoded data
                         // so the array already has room for the suffix. Those 4 bytes are then
@@ -258,7 +264,7 @@ namespace EvnoTro.FMMedia
                     }
 
                     //add Width & Height surfix for frame size
-                    if (IncludeFMSuffix)
+                    if (IncludeFMSuffix && encodedData != null)
                     {
                         // Width and height are cast to ushort, so sizes above 65535 wrap.
                         // BitConverter uses the machine's byte order, which is little-endian on
@@ -312,6 +318,7 @@ namespace EvnoTro.FMMedia
 
             IntPtr decoder = IntPtr.Zero;
 
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public override void Dispose()
             {
                 if (disposed) return;
@@ -474,8 +481,12 @@ namespace EvnoTro.FMMedia
             }
 
             //decode frame to yuv buffer
+            // Synchronized with Dispose, so the decoder and its buffers stay until the frame is done.
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public FMFrameData DecodeFrameToYUV(byte[] frameData)
             {
+                // A frame that reaches the decoder after Dispose is not decoded.
+                if (disposed) return new FMFrameData();
                 // Buffer size is 3 bytes per pixel, which leaves room beyond the 1.5 bytes per
                 // pixel a 4:2:0 frame uses. For example, 1280 x 720 gives 2,764,800 bytes.
                 int _yuvSize = Width * Height * 3;

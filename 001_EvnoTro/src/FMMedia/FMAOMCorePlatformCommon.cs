@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using UnityEngine;
 using System.Collections.Concurrent;
 using static EvnoTro.FMCoreTools;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace EvnoTro.FMMedia
@@ -100,6 +101,7 @@ namespace EvnoTro.FMMedia
                         /// <summary>
             /// Release allocated memory. Must release the unmanaged resources when they’re no longer needed.
             /// </summary>
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public override void Dispose()
             {
                 if (disposed)
@@ -203,8 +205,12 @@ namespace EvnoTro.FMMedia
                     }
                 }
             }
+            // Synchronized with Dispose, so the encoder and its buffers stay until the frame is done.
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public void EncodeYUVToFrameTask(FMFrameData inputYUV)
             {
+                // A frame that reaches the task after Dispose is not encoded.
+                if (disposed) { Encoding = false; Callback(null); return; }
                 GlobalPointerAllocation(inputYUV.YUVData.Length);
 
                 byte[] _outputFrame = null;
@@ -215,7 +221,8 @@ namespace EvnoTro.FMMedia
 
                     int _frame_Size = (int)fmaom_encoder_encode(encoder, global_yuvPtr, Width, Height, inputYUV.Timestamp, global_framePtr);
 					
-					if(IncludeFMSuffix)
+					// The suffix follows an encoded frame only; no frame gives null.
+					if(IncludeFMSuffix && _frame_Size > 0)
 					{
 						_frame_Size += 4;
 					}
@@ -225,7 +232,7 @@ namespace EvnoTro.FMMedia
                         _outputFrame = global_framePtr.ConvertToByteArray(_frame_Size);
                     }
 					
-					if(IncludeFMSuffix)
+					if(IncludeFMSuffix && _outputFrame != null)
 					{
 						byte[] _w = System.BitConverter.GetBytes((ushort)Width);
                         byte[] _h = System.BitConverter.GetBytes((ushort)Height);
@@ -277,6 +284,7 @@ namespace EvnoTro.FMMedia
             /// <summary>
 			/// Release allocated memory. Must release the unmanaged resources when they’re no longer needed.
 			/// </summary>
+			[MethodImpl(MethodImplOptions.Synchronized)]
 			public override void Dispose()
             {
                 if (disposed)
@@ -450,8 +458,12 @@ namespace EvnoTro.FMMedia
                     si += 2;
                 }
             }
+            // Synchronized with Dispose, so the decoder and its buffers stay until the frame is done.
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public FMFrameData DecodeFrameToYUV(byte[] frameData)
             {
+                // A frame that reaches the decoder after Dispose is not decoded.
+                if (disposed) return new FMFrameData();
                 int yuvSize = (Width * Height) * 6;
                 GlobalPointerAllocation(yuvSize);
                 FMFrameData data = new FMFrameData();

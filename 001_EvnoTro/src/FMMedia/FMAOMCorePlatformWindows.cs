@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using UnityEngine;
 using System.Collections.Concurrent;
 using static EvnoTro.FMCoreTools;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace EvnoTro.FMMedia
@@ -105,6 +106,7 @@ namespace EvnoTro.FMMedia
                         /// <summary>
             /// Release allocated memory. Must release the unmanaged resources when they’re no longer needed.
             /// </summary>
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public override void Dispose()
             {
                 if (disposed)
@@ -213,8 +215,12 @@ namespace EvnoTro.FMMedia
                     }
                 }
             }
+            // Synchronized with Dispose, so the encoder and its buffers stay until the frame is done.
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public void EncodeYUVToFrameTask(FMFrameData inputYUV)
             {
+                // A frame that reaches the task after Dispose is not encoded.
+                if (disposed) { Encoding = false; Callback(null); return; }
                 GlobalPointerAllocation(inputYUV.YUVData.Length);
 
                 byte[] _outputFrame = null;
@@ -226,17 +232,18 @@ namespace EvnoTro.FMMedia
 
                     int _frame_Size = (int)fmaommf_encoder_encode(encoder, global_yuvPtr, Width, Height, inputYUV.Timestamp, global_framePtr);
 					
-					if(IncludeFMSuffix)
+					// The suffix follows an encoded frame only; no frame gives null.
+					if(IncludeFMSuffix && _frame_Size > 0)
 					{
 						_frame_Size += 4;
 					}
 					
-					if(global_framePtr != IntPtr.Zero && _frame_Size > 16)
+					if(global_framePtr != IntPtr.Zero && _frame_Size > 0)
 					{
 						_outputFrame = global_framePtr.ConvertToByteArray(_frame_Size);
 					}
 					
-					if(IncludeFMSuffix)
+					if(IncludeFMSuffix && _outputFrame != null)
 					{
 						byte[] _w = System.BitConverter.GetBytes((ushort)Width);
                             byte[] _h = System.BitConverter.GetBytes((ushort)Height);
@@ -288,6 +295,7 @@ namespace EvnoTro.FMMedia
             /// <summary>
 			/// Release allocated memory. Must release the unmanaged resources when they’re no longer needed.
 			/// </summary>
+			[MethodImpl(MethodImplOptions.Synchronized)]
 			public override void Dispose()
             {
                 if (disposed)
@@ -433,8 +441,12 @@ namespace EvnoTro.FMMedia
 
                 await FMCoreTools.AsyncTask.Yield();
             }
+            // Synchronized with Dispose, so the decoder and its buffers stay until the frame is done.
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public FMFrameData DecodeFrameToYUV(byte[] frameData)
             {
+                // A frame that reaches the decoder after Dispose is not decoded.
+                if (disposed) return new FMFrameData();
                 int yuvSize = (Width * Height) * 3;
                 GlobalPointerAllocation(yuvSize);
 

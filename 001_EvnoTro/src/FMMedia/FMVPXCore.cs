@@ -70,8 +70,8 @@ namespace EvnoTro.FMMedia
             byte high_bit = (byte)((data[0] >> 4) & 1);
             int profile = low_bit | (high_bit << 1);
 
-            // Check frame_type (bit 3)
-            if (((data[0] >> 3) & 1) != 0)
+            // Check frame_type (bit 2)
+            if (((data[0] >> 2) & 1) != 0)
                 return false;
 
             // Check show_frame (bit 0)
@@ -80,12 +80,12 @@ namespace EvnoTro.FMMedia
 
             int offset = 1;
 
-            // Skip reserved bit for profile 2 or higher
-            if (profile >= 2)
+            // Skip reserved bit for profile 3
+            if (profile == 3)
                 offset++;
 
             // Check sync code (3 bytes: 0x49, 0x83, 0x42)
-            if (profile < 2)
+            if (profile < 3)
             {
                 if (data.Length < offset + 3)
                     return false;
@@ -94,16 +94,25 @@ namespace EvnoTro.FMMedia
             }
             offset += 3;
 
-            // Check frame size (14-bit width and height)
-            if (data.Length < offset + 4)
+            // Check frame size (16-bit width and height, each less one), which follows the colour
+            // config: a bit-depth bit from profile 2, a 3-bit colour space, then unless it is RGB
+            // (7) a range bit, and for profiles 1 and 3 two subsampling bits and a reserved bit
+            // (only the reserved bit for RGB).
+            if (data.Length < offset + 5)
                 return false;
 
-            int widthRaw = data[offset] | ((data[offset + 1] & 0x3F) << 8);
-            int heightRaw = data[offset + 2] | ((data[offset + 3] & 0x3F) << 8);
+            int bit = offset * 8;
+            Func<int, int> readBits = count => { int value = 0; for (; count > 0; count--, bit++) value = (value << 1) | ((data[bit >> 3] >> (7 - (bit & 7))) & 1); return value; };
+            if (profile >= 2) readBits(1);
+            bool oddProfile = profile == 1 || profile == 3;
+            if (readBits(3) != 7) readBits(oddProfile ? 4 : 1);
+            else if (oddProfile) readBits(1);
+            int widthRaw = readBits(16);
+            int heightRaw = readBits(16);
 
             // Store the width and height
-            width = widthRaw;
-            height = heightRaw;
+            width = widthRaw + 1;
+            height = heightRaw + 1;
 
             return true;
         }
@@ -484,7 +493,8 @@ namespace EvnoTro.FMMedia
             {
                 if (disposed)
                 {
-                    frameData.Dispose();
+                    // A decode cut short by Dispose hands in null.
+                    frameData?.Dispose();
                     CallbackAction.Invoke(new FMFrameData());
                     return;
                 }

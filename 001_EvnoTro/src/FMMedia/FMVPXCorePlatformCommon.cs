@@ -1,5 +1,6 @@
 using UnityEngine;
 using System;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -153,6 +154,7 @@ namespace EvnoTro.FMMedia
             }
 
             /// <summary>Disposes the encoder along with any dependent objects.</summary>
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public override void Dispose()
             {
                 if (disposed)
@@ -280,8 +282,12 @@ namespace EvnoTro.FMMedia
             }
 
             /// <summary>EncodeYUVToFrameTask.</summary>
+            // Synchronized with Dispose, so the encoder and its buffers stay until the frame is done.
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public void EncodeYUVToFrameTask(FMFrameData inputYUV)
             {
+                // A frame that reaches the task after Dispose is not encoded.
+                if (disposed) { Encoding = false; Callback(null); return; }
                 GlobalPointerAllocation(inputYUV.YUVData.Length);
 
                 byte[] _frameByte = null;
@@ -292,7 +298,8 @@ namespace EvnoTro.FMMedia
 
                     int _actualFrameSize = (int)FMVPXCorePlatformCommon.fmvpx_encoder_encode(encoder, global_yuvPtr, Width, Height, inputYUV.Timestamp, global_framePtr);
 
-                    if (IncludeFMSuffix)
+                    // The suffix follows an encoded frame only; no frame gives null.
+                    if (IncludeFMSuffix && _actualFrameSize > 0)
                         _actualFrameSize += 4;
 
                     if (global_framePtr != IntPtr.Zero && _actualFrameSize > 0)
@@ -312,7 +319,7 @@ namespace EvnoTro.FMMedia
                         }
                     }
                 }
-                catch { }
+                catch (Exception e) { Debug.LogError(e.ToString()); }
 
                 // output
                 Callback(_frameByte);
@@ -351,6 +358,7 @@ namespace EvnoTro.FMMedia
             }
 
             /// <summary>Disposes the decoder along with any dependent objects.</summary>
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public override void Dispose()
             {
                 if (disposed)
@@ -504,8 +512,12 @@ namespace EvnoTro.FMMedia
             }
 
             /// <summary>A synchronous process to convert frame to YUV.</summary>
+            // Synchronized with Dispose, so the decoder and its buffers stay until the frame is done.
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public FMFrameData DecodeFrameToYUV(byte[] frameData)
             {
+                // A frame that reaches the decoder after Dispose is not decoded.
+                if (disposed) return new FMFrameData();
                 int yuvSize = this.Width * this.Height * 6;
 
                 GlobalPointerAllocation(Math.Max(yuvSize, frameData.Length));

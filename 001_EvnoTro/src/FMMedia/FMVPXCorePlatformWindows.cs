@@ -1,6 +1,7 @@
 using static EvnoTro.FMYUVCore;
 using System;
 using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -73,6 +74,7 @@ namespace EvnoTro.FMMedia
             /// Dispose runs at most once. The native encoder is closed before the shared buffers
             /// are freed, so no native call can write into freed memory.
             /// </summary>
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public override void Dispose()
             {
                 if (disposed) return;
@@ -154,8 +156,12 @@ namespace EvnoTro.FMMedia
                 }
             }
 
+            // Synchronized with Dispose, so the encoder and its buffers stay until the frame is done.
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public void EncodeYUVToFrameTask(FMFrameData inputYUV)
             {
+                // A frame that reaches the task after Dispose is not encoded.
+                if (disposed) { Encoding = false; Callback(null); return; }
                 // Both shared native buffers are grown to the YUV length when needed, and are
                 // reused across frames for as long as they are large enough.
                 GlobalPointerAllocation(inputYUV.YUVData.Length);
@@ -170,11 +176,11 @@ namespace EvnoTro.FMMedia
                     // With the suffix on, four extra bytes are copied past the encoded data so
                     // that the frame carries its size. For example, 1200 encoded bytes become a
                     // 1204-byte array.
-                    if (IncludeFMSuffix) encodedSize += 4;
-                    // Results of 16 bytes or fewer, counting any suffix, leave FrameBytes null,
-                    // and the callback then receives null instead of a frame.
-                    if (global_framePtr != IntPtr.Zero && encodedSize > 16) FrameBytes = FMCoreTools.ConvertToByteArray(global_framePtr, encodedSize);
-                    if (IncludeFMSuffix)
+                    if (IncludeFMSuffix && encodedSize > 0) encodedSize += 4;
+                    // With no encoded bytes FrameBytes stays null, and the callback then receives
+                    // null instead of a frame.
+                    if (global_framePtr != IntPtr.Zero && encodedSize > 0) FrameBytes = FMCoreTools.ConvertToByteArray(global_framePtr, encodedSize);
+                    if (IncludeFMSuffix && FrameBytes != null)
                     {
                         // Width and height are cast to 16 bits, so each value must stay below
                         // 65536 to survive in the suffix. The byte order follows
@@ -216,6 +222,7 @@ namespace EvnoTro.FMMedia
             /// Dispose runs at most once. The native decoder is closed before its input and output
             /// buffers are freed.
             /// </summary>
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public override void Dispose()
             {
                 if (disposed) return;
@@ -252,10 +259,11 @@ namespace EvnoTro.FMMedia
                 bool result = false;
 
                 decoder = fmvpxmf_decoder_create(inputWidth, inputHeight, (int)vpxVersion);
-                // This 1024-byte log buffer is local to Open and is not stored or freed here.
+                // This 1024-byte log buffer is local to Open and is freed once it is read.
                 IntPtr _logPtr = FMMarshal.AllocHGlobal(1024);
                 int retOpen = fmvpxmf_decoder_open(decoder, _logPtr);
                 byte[] _log = FMCoreTools.ConvertToByteArray(_logPtr, 1024);
+                FMMarshal.FreeHGlobal(_logPtr);
                 // The whole buffer is decoded, so any zero bytes after the message stay in the
                 // string.
                 string logString = System.Text.Encoding.UTF8.GetString(_log);
@@ -331,8 +339,12 @@ namespace EvnoTro.FMMedia
                 await FMCoreTools.AsyncTask.Yield();
             }
 
+            // Synchronized with Dispose, so the decoder and its buffers stay until the frame is done.
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public FMFrameData DecodeFrameToYUV(byte[] frameData)
             {
+                // A frame that reaches the decoder after Dispose is not decoded.
+                if (disposed) return new FMFrameData();
                 // The output size is budgeted at 3 bytes per pixel, more than the 1.5 that 4:2:0
                 // output needs. For example, 1280x720 gives 2,764,800 bytes.
                 int yuvSize = Width * Height * 3;
