@@ -169,7 +169,13 @@ namespace EvnoTro
             if (allocator == Allocator.None)
             {
                 // Temporary proxy without allocating new memory
-                return NativeArrayUnsafeUtility.ConvertExistingDataToNativeArray<byte>((void*)sourcePtr, length, Allocator.None);
+                NativeArray<byte> proxy = NativeArrayUnsafeUtility.ConvertExistingDataToNativeArray<byte>((void*)sourcePtr, length, Allocator.None);
+#if ENABLE_UNITY_COLLECTIONS_CHECKS
+                // With the collection safety checks on (as in the editor), an array without a
+                // safety handle throws on every access.
+                NativeArrayUnsafeUtility.SetAtomicSafetyHandle(ref proxy, AtomicSafetyHandle.Create());
+#endif
+                return proxy;
             }
 
             // Every other allocator gets its own copy, which the caller owns and must Dispose with
