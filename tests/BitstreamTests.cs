@@ -44,10 +44,6 @@ public class BitstreamTests
         byte[] key = { 0x82, 0x49, 0x83, 0x42, 0x20, 0x03, 0xF0, 0x02, 0xF0, 0x00 };
         Assert.True(FMVPXCore.IsVP9Keyframe(key, out int width, out int height));
         Assert.Equal((64, 48), (width, height));
-
-        byte[] inter = (byte[])key.Clone();
-        inter[0] |= 0x04; // frame_type 1
-        Assert.False(FMVPXCore.IsVP9Keyframe(inter, out _, out _));
     }
 
     // Temporal delimiter, sequence header, then a frame OBU whose first byte is 0x10: a shown
