@@ -498,28 +498,9 @@ namespace EvnoTro.FMMedia
 
         public static async Task<string> GetAllMFCodecsAsync()
         {
-            if (string.IsNullOrEmpty(MF_Codecs) == true && MF_RequestingCodecs == false)
-            {
-                MF_RequestingCodecs = true;
-                _ = Task.Run(() =>
-                {
-                    // The request ends even when the native query throws.
-                    try
-                    {
-                        int bufferSize = 1024 * 8;
-                        IntPtr outputPtr = FMCoreTools.FMMarshal.AllocHGlobal(bufferSize);
-                        fmcoretoolsmf_getAllCodecs(outputPtr, (UIntPtr)(ulong)bufferSize);
-
-                        byte[] buffer = FMCoreTools.ConvertToByteArray(outputPtr, bufferSize);
-                        string codecs = GetNativeText(buffer);
-
-                        FMCoreTools.FMMarshal.FreeHGlobal(outputPtr);
-                        MF_Codecs = codecs;
-                    }
-                    finally { MF_RequestingCodecs = false; }
-                });
-            }
-            // A request that the sync getter started, or that ended earlier, is analyzed too.
+            // The sync getter starts the request unless one has run or is running; that request
+            // is awaited and analyzed here.
+            GetAllMFCodecs();
             while (MF_RequestingCodecs == true)
             {
                 await FMCoreTools.AsyncTask.Delay(1);
