@@ -90,7 +90,7 @@ public class YuvTests
     static string RepositoryFile(string path)
     {
         var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(directory.FullName, "001_EvnoTro"))) directory = directory.Parent;
+        while (!File.Exists(Path.Combine(directory.FullName, "EvnoTro.slnx"))) directory = directory.Parent;
         return File.ReadAllText(Path.Combine(directory.FullName, path));
     }
 
@@ -100,8 +100,8 @@ public class YuvTests
     [InlineData("MatYUV2RGB", "FMConvertYUV2RGB")]
     public void EachShaderNamesEveryPropertyItsMaterialSets(string material, string shader)
     {
-        string code = RepositoryFile("001_EvnoTro/src/FMYUVCore.cs");
-        string source = RepositoryFile($"001_EvnoTro/src/Resources/{shader}.shader");
+        string code = RepositoryFile("EvnoTro/FMYUVCore.cs");
+        string source = RepositoryFile($"EvnoTro/Resources/{shader}.shader");
         Assert.Contains($"Shader \"Hidden/{shader}\"", source);
         string properties = source[source.IndexOf("Properties")..source.IndexOf("SubShader")];
         var names = Regex.Matches(code, material + @"\.Set(?:Float|Texture)\(""(_\w+)""").Select(match => match.Groups[1].Value).Distinct().ToList();
