@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using UnityEngine;
 //------------------------------
 using FMMarshal = EvnoTro.FMCoreTools.FMMarshal;
-using VPXPTR = System.IntPtr;
 
 namespace EvnoTro.FMMedia
 {
@@ -18,49 +17,49 @@ namespace EvnoTro.FMMedia
 
         // Logging
         [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int fmvpxmf_encoder_setLogBuffer(VPXPTR encoder, VPXPTR logPtr, int logSize);
+        public static extern int fmvpxmf_encoder_setLogBuffer(IntPtr encoder, IntPtr logPtr, int logSize);
         [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int fmvpxmf_decoder_setLogBuffer(VPXPTR decoder, VPXPTR logPtr, int logSize);
+        public static extern int fmvpxmf_decoder_setLogBuffer(IntPtr decoder, IntPtr logPtr, int logSize);
         // VPXEncoder
         [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern VPXPTR fmvpxmf_encoder_create(int width, int height, int fps, int bitrate, int keyframeInterval, int vpxVersion, int useHardwareAcceleration);
+        public static extern IntPtr fmvpxmf_encoder_create(int width, int height, int fps, int bitrate, int keyframeInterval, int vpxVersion, int useHardwareAcceleration);
         [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int fmvpxmf_encoder_open(VPXPTR encoder);
+        public static extern int fmvpxmf_encoder_open(IntPtr encoder);
         [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern void fmvpxmf_encoder_close(VPXPTR encoder);
+        public static extern void fmvpxmf_encoder_close(IntPtr encoder);
         [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern UIntPtr fmvpxmf_encoder_encode(VPXPTR encoder, VPXPTR yuvData, int width, int height, float timestamp, VPXPTR vpxFrame);
+        public static extern UIntPtr fmvpxmf_encoder_encode(IntPtr encoder, IntPtr yuvData, int width, int height, float timestamp, IntPtr vpxFrame);
         // VPXDecoder
         [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern VPXPTR fmvpxmf_decoder_create(int width, int height, int vpxVersion);
+        public static extern IntPtr fmvpxmf_decoder_create(int width, int height, int vpxVersion);
         [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int fmvpxmf_decoder_open(VPXPTR encoder, VPXPTR logBuffer);
+        public static extern int fmvpxmf_decoder_open(IntPtr encoder, IntPtr logBuffer);
         [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern void fmvpxmf_decoder_close(VPXPTR encoder);
+        public static extern void fmvpxmf_decoder_close(IntPtr encoder);
         [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern UIntPtr fmvpxmf_decoder_decode(VPXPTR decoder, VPXPTR encodedData, int encodedSize, VPXPTR yuvBuffer, int yuvBufferSize);
+        public static extern UIntPtr fmvpxmf_decoder_decode(IntPtr decoder, IntPtr encodedData, int encodedSize, IntPtr yuvBuffer, int yuvBufferSize);
         [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern UIntPtr fmvpxmf_decoder_inputBuffer(VPXPTR decoder, VPXPTR encodedData, int encodedSize);
+        public static extern UIntPtr fmvpxmf_decoder_inputBuffer(IntPtr decoder, IntPtr encodedData, int encodedSize);
         [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern UIntPtr fmvpxmf_decoder_outputBuffer(VPXPTR decoder, VPXPTR yuvBuffer, int yuvBufferSize, long timeoutUS);
+        public static extern UIntPtr fmvpxmf_decoder_outputBuffer(IntPtr decoder, IntPtr yuvBuffer, int yuvBufferSize, long timeoutUS);
         [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int fmvpxmf_decoder_getWidth(VPXPTR decoder);
+        public static extern int fmvpxmf_decoder_getWidth(IntPtr decoder);
         [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int fmvpxmf_decoder_getHeight(VPXPTR decoder);
+        public static extern int fmvpxmf_decoder_getHeight(IntPtr decoder);
         [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int fmvpxmf_decoder_getOutputWidth(VPXPTR decoder);
+        public static extern int fmvpxmf_decoder_getOutputWidth(IntPtr decoder);
         [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int fmvpxmf_decoder_getOutputHeight(VPXPTR decoder);
+        public static extern int fmvpxmf_decoder_getOutputHeight(IntPtr decoder);
         [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int fmvpxmf_decoder_getOutputColorFormat(VPXPTR decoder);
+        public static extern int fmvpxmf_decoder_getOutputColorFormat(IntPtr decoder);
         [DllImport(libName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int fmvpxmf_decoder_getOutputStride(VPXPTR decoder);
+        public static extern int fmvpxmf_decoder_getOutputStride(IntPtr decoder);
 
         #region FMVPXEncoder
         public class FMVPXEncoder : FMVPXCore.FMVPXEncoder
         {
             private CancellationTokenSource cancellationTokenSource_global;
-            VPXPTR encoder = IntPtr.Zero;
+            IntPtr encoder = IntPtr.Zero;
 
             bool stoppedOrCancelled() { return cancellationTokenSource_global.IsCancellationRequested; }
             void InitAsyncTokenSource() { cancellationTokenSource_global = new CancellationTokenSource(); }
@@ -208,7 +207,7 @@ namespace EvnoTro.FMMedia
         public class FMVPXDecoder : FMVPXCore.FMVPXDecoder
         {
             private CancellationTokenSource cancellationTokenSource_global;
-            VPXPTR decoder = IntPtr.Zero;
+            IntPtr decoder = IntPtr.Zero;
 
             bool stoppedOrCancelled() { return cancellationTokenSource_global.IsCancellationRequested; }
             void InitAsyncTokenSource() { cancellationTokenSource_global = new CancellationTokenSource(); }
