@@ -759,7 +759,7 @@ namespace EvnoTro
                 }
                 else
                 {
-                    bool v = false;
+                    bool decoded = false;
                     try
                     {
                         if ((frameData.YUVNativeArray.IsCreated || frameData.YUVPtr != IntPtr.Zero || frameData.YUVData != null))
@@ -783,7 +783,7 @@ namespace EvnoTro
                             }
 
                             Graphics.Blit(texture2D_yuv, rt_rgb, MatYUV2RGB);
-                            v = true;
+                            decoded = true;
                         }
                     }
                     catch
@@ -792,7 +792,7 @@ namespace EvnoTro
                     }
                     finally
                     {
-                        callback_renderTexture(v ? rt_rgb : null);
+                        callback_renderTexture(decoded ? rt_rgb : null);
                     }
                 }
 

@@ -112,7 +112,7 @@ namespace EvnoTro.FMDesktop
             DestroyTextureFrames();
             // Queued frames are disposed one by one, so their native memory is released before the
             // queue is dropped.
-            while (AppendQueueDesktopFrame.Count > 0) { if (AppendQueueDesktopFrame.TryDequeue(out FMFrameData _DiposeFrame)) { _DiposeFrame.Dispose(); } }
+            while (AppendQueueDesktopFrame.Count > 0) { if (AppendQueueDesktopFrame.TryDequeue(out FMFrameData queuedFrame)) { queuedFrame.Dispose(); } }
             AppendQueueDesktopFrame.Clear();
             frameWidth = 0;
             frameHeight = 0;
@@ -135,16 +135,16 @@ namespace EvnoTro.FMDesktop
         /// </summary>
         FMFrameData GetTheLatestFrame()
         {
-            var Count = AppendQueueDesktopFrame.Count;
-            if (Count > 0)
+            var count = AppendQueueDesktopFrame.Count;
+            if (count > 0)
             {
                 FMFrameData newestFrame = new FMFrameData();
-                while (Count > 0)
+                while (count > 0)
                 {
-                    Count--;
+                    count--;
                     if (AppendQueueDesktopFrame.TryDequeue(out newestFrame))
                     {
-                        if (Count != 0) newestFrame.Dispose();
+                        if (count != 0) newestFrame.Dispose();
                     }
                 }
                 return newestFrame;
@@ -173,7 +173,7 @@ namespace EvnoTro.FMDesktop
             else inputFrame.Dispose();
             // Only the newest frame is kept. Older ones are disposed so that capture bursts do not
             // pile up native memory.
-            while (AppendQueueDesktopFrame.Count > 1) { if (AppendQueueDesktopFrame.TryDequeue(out FMFrameData _DiposeFrame)) { _DiposeFrame.Dispose(); } }
+            while (AppendQueueDesktopFrame.Count > 1) { if (AppendQueueDesktopFrame.TryDequeue(out FMFrameData queuedFrame)) { queuedFrame.Dispose(); } }
         }
 
         /// <summary>

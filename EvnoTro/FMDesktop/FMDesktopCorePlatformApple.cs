@@ -22,10 +22,10 @@ namespace EvnoTro.FMDesktop
 
         public static int GetMonitorCount()
         {
-            int c = fmdesktopmac_reader_getDisplayCount();
+            int displayCount = fmdesktopmac_reader_getDisplayCount();
             // The result is always in 1..8, so callers see at least one monitor even when the
             // native count is zero or negative.
-            return Mathf.Clamp(c, 1, 8);
+            return Mathf.Clamp(displayCount, 1, 8);
         }
 
 
@@ -220,13 +220,13 @@ namespace EvnoTro.FMDesktop
                 fmdesktopmac_reader_setLogBuffer(reader, logPtr, logSize);
 
 
-                int o = fmdesktopmac_reader_open(reader);
+                int openResult = fmdesktopmac_reader_open(reader);
 
-                Debug.Log("LOG: " + o + " | " + GetLogString());
+                Debug.Log("LOG: " + openResult + " | " + GetLogString());
 
 
                 // Success needs both a non-null handle and a zero return from open.
-                if (reader != IntPtr.Zero && o == 0)
+                if (reader != IntPtr.Zero && openResult == 0)
                 {
                     ret = true;
                 }
@@ -247,7 +247,7 @@ namespace EvnoTro.FMDesktop
                 }
 
 
-                Debug.Log("FMDESKTOP(MAC): " + o);
+                Debug.Log("FMDESKTOP(MAC): " + openResult);
 
 
                 // Ready gates CaptureFrame, so a failed Open leaves capture disabled.

@@ -473,14 +473,14 @@ namespace EvnoTro.FMMedia
                     data.YUVPtr = global_yuvPtr;
                     data.ProtectYUVPtr = true;
 
-                    int _sSize = frameData.Length;
+                    int _frameBufLength = frameData.Length;
 					
 					if(IncludeFMSuffix)
 					{
-						_sSize -= 4;
+						_frameBufLength -= 4;
 					}
 					
-                    int _result = fmaom_decoder_decode(decoder, global_framePtr, _sSize, data.YUVPtr,yuvSize);
+                    int _result = fmaom_decoder_decode(decoder, global_framePtr, _frameBufLength, data.YUVPtr,yuvSize);
 
                     if (yuvSize > 0 && _result > 32)
                     {

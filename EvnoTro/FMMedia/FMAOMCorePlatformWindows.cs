@@ -457,14 +457,14 @@ namespace EvnoTro.FMMedia
                     data.YUVPtr = global_yuvPtr;
                     data.ProtectYUVPtr = true;
 
-                    int _sSize = frameData.Length;
+                    int _frameBufLength = frameData.Length;
                     
 					if(IncludeFMSuffix)
 					{
-						_sSize -= 4;
+						_frameBufLength -= 4;
 					}
                     
-                    int _result = (int)fmaommf_decoder_decode(decoder, global_framePtr, _sSize, global_yuvPtr, yuvSize);
+                    int _result = (int)fmaommf_decoder_decode(decoder, global_framePtr, _frameBufLength, global_yuvPtr, yuvSize);
                     
                     if(_result > 0)
                     {

@@ -94,7 +94,7 @@ namespace EvnoTro.FMMedia
         /// <param name="data"></param>
         /// <param name="size"></param>
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        public delegate void OnFMCallbackBuffer(IntPtr callbackPtr, IntPtr data, nuint _sizeT);
+        public delegate void OnFMCallbackBuffer(IntPtr callbackPtr, IntPtr data, nuint size);
 
         public static void MatchPadSize(ref Vector2 ref_resolution)
         {

@@ -245,9 +245,9 @@ namespace EvnoTro.FMMedia
             internal byte[] GetTheLatestOPUS()
             {
                 byte[] opus = null;
-                while (AppendQueueInputOPUSBuffer.TryDequeue(out byte[] dequeuedPCM))
+                while (AppendQueueInputOPUSBuffer.TryDequeue(out byte[] dequeuedOPUS))
                 {
-                    opus = dequeuedPCM;
+                    opus = dequeuedOPUS;
                 }
                 return opus;
             }
@@ -350,7 +350,7 @@ namespace EvnoTro.FMMedia
         internal static extern void fmopus_encoder_close(nint encoder);
 
         [DllImport(libName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "fmopus_encoder_encode")]
-        internal static extern int fmopus_encoder_encode(nint encoder, nint pcmPtr, int pcmSize, nint data, int frameSize, int pcmBitDepthDepth);
+        internal static extern int fmopus_encoder_encode(nint encoder, nint pcmPtr, int pcmSize, nint data, int frameSize, int pcmBitDepth);
 
         [DllImport(libName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "fmopus_decoder_create")]
         internal static extern nint fmopus_decoder_create();
@@ -362,7 +362,7 @@ namespace EvnoTro.FMMedia
         internal static extern void fmopus_decoder_close(nint decoder);
 
         [DllImport(libName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "fmopus_decoder_decode")]
-        internal static extern int fmopus_decoder_decode(nint decoder, nint opusPtr, int opusSize, nint pcmData, int frameSize, int pcmBitDepthDepth);
+        internal static extern int fmopus_decoder_decode(nint decoder, nint opusPtr, int opusSize, nint pcmData, int frameSize, int pcmBitDepth);
         #endregion
         public class FMOPUSEncoder : FMOPUSCore.FMOPUSEncoder
         {
@@ -643,9 +643,9 @@ namespace EvnoTro.FMMedia
                 try
                 {
                     global_opusPtr = FMCoreTools.ConvertToIntPtr(inputOpusData, global_opusPtr);
-                    int pcmByteSize = fmopus_decoder_decode(decoder, global_opusPtr, inputOpusData.Length, global_pcmPtr, frameCount, pcmBitDepth);
-                    if (pcmByteSize > 0)
-                        decodedPCMData = FMCoreTools.ConvertToByteArray(global_pcmPtr, (pcmByteSize * InputChannels * sampleSize));
+                    int decodedFrameCount = fmopus_decoder_decode(decoder, global_opusPtr, inputOpusData.Length, global_pcmPtr, frameCount, pcmBitDepth);
+                    if (decodedFrameCount > 0)
+                        decodedPCMData = FMCoreTools.ConvertToByteArray(global_pcmPtr, (decodedFrameCount * InputChannels * sampleSize));
                 }
                 catch (System.Exception e)
                 {

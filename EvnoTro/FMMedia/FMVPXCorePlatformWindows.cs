@@ -304,10 +304,10 @@ namespace EvnoTro.FMMedia
                             while (_count > 0 && !stoppedOrCancelled())
                             {
                                 _count--;
-                                if (AppendQueueInputFrameBuffer.TryDequeue(out byte[] __frame))
+                                if (AppendQueueInputFrameBuffer.TryDequeue(out byte[] _frameBuffer))
                                 {
-                                    if (_count > 0) DecodeFrameToYUV(__frame).Dispose();
-                                    else return DecodeFrameToYUV(__frame);
+                                    if (_count > 0) DecodeFrameToYUV(_frameBuffer).Dispose();
+                                    else return DecodeFrameToYUV(_frameBuffer);
                                 }
                             }
                             // If the queue is empty or decoding is cancelled, the callback
@@ -320,10 +320,10 @@ namespace EvnoTro.FMMedia
                         while (_count > 0 && !stoppedOrCancelled())
                         {
                             _count--;
-                            if (AppendQueueInputFrameBuffer.TryDequeue(out byte[] __frame))
+                            if (AppendQueueInputFrameBuffer.TryDequeue(out byte[] _frameBuffer))
                             {
-                                if (_count > 0) DecodeFrameToYUV(__frame).Dispose();
-                                else _frame = DecodeFrameToYUV(__frame);
+                                if (_count > 0) DecodeFrameToYUV(_frameBuffer).Dispose();
+                                else _frame = DecodeFrameToYUV(_frameBuffer);
                             }
                             // The synchronous path yields for about 1 ms between frames instead of
                             // blocking the caller for the whole batch.
