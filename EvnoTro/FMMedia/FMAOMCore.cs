@@ -66,7 +66,7 @@ namespace EvnoTro.FMMedia
             // The type sits in bits 3 to 6 of the header byte. For example 0x0A >> 3 = 1, which is
             // a sequence header.
             int obuType = (obuHeader >> 3) & 0x0F; // OBU type at bits 1-4
-            return obuType == 1;  // OBU_SEQUENCE_HEADER = 1
+            return obuType == (int)FMAOM_OBU_TYPE.OBU_SEQUENCE_HEADER;
         }
 
         /// <summary>

@@ -156,8 +156,7 @@ namespace EvnoTro.FMMedia
             nuint outputSize = (nuint)0;
             if (!tryHardwareAcceleration)
             {
-                // The constant 2 is the chroma subsampling value, matching TJSAMP_420.
-                outputSize = fmjpeg_encode(rgbPtr, texture.width, texture.height, (int)pixelFormat, quality, 2, true, jpegBuffer);
+                outputSize = fmjpeg_encode(rgbPtr, texture.width, texture.height, (int)pixelFormat, quality, (int)TJSAMP.TJSAMP_420, true, jpegBuffer);
             }
             UInt64 size = outputSize;
             if (jpegBuffer != IntPtr.Zero && size > 0)
