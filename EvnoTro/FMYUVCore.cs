@@ -144,8 +144,8 @@ namespace EvnoTro
             }
             private long EncodingCount
             {
-                get { return (int)System.Threading.Interlocked.Read(ref _EncodingCount); }
-                set { System.Threading.Interlocked.Exchange(ref _EncodingCount, Convert.ToInt64(value)); }
+                get { return System.Threading.Interlocked.Read(ref _EncodingCount); }
+                set { System.Threading.Interlocked.Exchange(ref _EncodingCount, value); }
             }
             private void EncodingCountIncrease()
             {

@@ -464,7 +464,7 @@ namespace EvnoTro.FMMedia
                 }
                 else
                 {
-                    return (float)((float)FMCoreTools.EnvironmentTickCountDelta(System.Environment.TickCount, firstFrameTimestampTickCount) / 1000);
+                    return FMCoreTools.EnvironmentTickCountDelta(System.Environment.TickCount, firstFrameTimestampTickCount) / 1000f;
                 }
             }
 

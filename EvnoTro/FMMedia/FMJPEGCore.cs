@@ -153,16 +153,15 @@ namespace EvnoTro.FMMedia
             IntPtr jpegBuffer = FMCoreTools.FMMarshal.AllocHGlobal(Math.Max(imageSize, GetJPEGBufferSize(texture.width, texture.height)));
             // The caller's flag is overridden here, so the software path below always runs.
             tryHardwareAcceleration = false;
-            nuint outputSize = (nuint)0;
+            nuint outputSize = 0;
             if (!tryHardwareAcceleration)
             {
                 outputSize = fmjpeg_encode(rgbPtr, texture.width, texture.height, (int)pixelFormat, quality, (int)TJSAMP.TJSAMP_420, true, jpegBuffer);
             }
-            UInt64 size = outputSize;
-            if (jpegBuffer != IntPtr.Zero && size > 0)
+            if (jpegBuffer != IntPtr.Zero && outputSize > 0)
             {
                 // Copy the encoded data to byte[]
-                outputBuffer = FMCoreTools.ConvertToByteArray(jpegBuffer, (int)size);
+                outputBuffer = FMCoreTools.ConvertToByteArray(jpegBuffer, (int)outputSize);
             }
 
             // Free the allocated memory for the JPEG output

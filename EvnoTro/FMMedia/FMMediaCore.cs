@@ -482,7 +482,7 @@ namespace EvnoTro.FMMedia
                     {
                         int bufferSize = 1024 * 8;
                         IntPtr outputPtr = FMCoreTools.FMMarshal.AllocHGlobal(bufferSize);
-                        fmcoretoolsmf_getAllCodecs(outputPtr, (UIntPtr)(ulong)bufferSize);
+                        fmcoretoolsmf_getAllCodecs(outputPtr, (nuint)bufferSize);
 
                         byte[] buffer = FMCoreTools.ConvertToByteArray(outputPtr, bufferSize);
                         string codecs = GetNativeText(buffer);

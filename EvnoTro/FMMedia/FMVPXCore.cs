@@ -228,8 +228,7 @@ namespace EvnoTro.FMMedia
                     firstFrameTimestampTickCount = Environment.TickCount;
                     return 0f;
                 }
-                float _ret = (float)(EnvironmentTickCountDelta(Environment.TickCount, firstFrameTimestampTickCount) / 1000f);
-                return _ret;
+                return EnvironmentTickCountDelta(Environment.TickCount, firstFrameTimestampTickCount) / 1000f;
             }
 
             internal string GetLogString()

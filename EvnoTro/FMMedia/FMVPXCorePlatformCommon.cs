@@ -207,7 +207,7 @@ namespace EvnoTro.FMMedia
                 Framerate = inputFramerate;
 
                 int _inputBitratekbps = Bitrate = inputBitrate;
-                _inputBitratekbps = (int)Mathf.CeilToInt((float)_inputBitratekbps / 1000f);
+                _inputBitratekbps = Mathf.CeilToInt(_inputBitratekbps / 1000f);
 
                 InitAsyncTokenSource();
 
